@@ -1,7 +1,7 @@
 using Zallelor.Auth.Core.Entities;
-using Zallelor.Auth.Core.Interfaces;
-using Zallelor.Auth.Core.Options;
-using Zallelor.Auth.Core.Services;
+using Zallelor.Auth.Core.Features.Auth;
+using Zallelor.Auth.Core.Features.Auth.Interfaces;
+using Zallelor.Auth.Core.Features.Users;
 using Zallelor.Auth.Data.Context;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authentication.Cookies;
@@ -17,10 +17,9 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
 using Microsoft.IdentityModel.Tokens;
 using System.Text;
-using Zallelor.Auth.Providers.ApiKey;
-using Zallelor.Auth.Providers.Cookie;
-using Zallelor.Auth.Providers.JWT;
-using Zallelor.Auth.Providers.OpenID;
+using Zallelor.Auth.Core.Features.ApiKeys;
+using Zallelor.Auth.Core.Features.Permissions;
+using Zallelor.Auth.Core.Features.Impersonation;
 using System.IdentityModel.Tokens.Jwt;
 
 namespace Zallelor.Auth.Core.Extensions;

@@ -204,6 +204,10 @@ namespace Zallelor.Auth.Data.Context
             builder.Entity<IdentityRoleClaim<string>>().ToTable("ZallelorRoleClaims");
             builder.Entity<IdentityUserLogin<string>>().ToTable("ZallelorUserLogins");
             builder.Entity<IdentityUserToken<string>>().ToTable("ZallelorUserTokens");
+            // SQL Server filters unique indexes on nullable columns by default; the shipped
+            // migrations serve every provider, so these two stay unfiltered.
+            builder.Entity<ZallelorUser>().HasIndex(u => u.NormalizedUserName).HasFilter(null);
+            builder.Entity<ZallelorRole>().HasIndex(r => r.NormalizedName).HasFilter(null);
             builder.Entity<ZallelorApiKeyRole>().ToTable("ZallelorApiKeyRoles");
             builder.Entity<ZallelorApiKeyPermission>().ToTable("ZallelorApiKeyPermissions");
         }

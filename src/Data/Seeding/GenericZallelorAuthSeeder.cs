@@ -534,7 +534,7 @@ public class GenericZallelorAuthSeeder<TUser, TRole, TContext>
         {
             // User keys are matched by name and owner. A User-type key with no username fits
             // neither branch and is ignored.
-            if (apiKeyCfg.KeyType == ApiKeyType.User && !string.IsNullOrEmpty(apiKeyCfg.Username))
+            if (apiKeyCfg.KeyType == ApiKeyType.UserAssociated && !string.IsNullOrEmpty(apiKeyCfg.Username))
             {
                 var user = await userManager.FindByNameAsync(apiKeyCfg.Username);
 

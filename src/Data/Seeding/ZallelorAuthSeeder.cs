@@ -9,7 +9,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Zallelor.Auth.Core.Constants;
 using Zallelor.Auth.Core.Features.Users;
 
 namespace Zallelor.Auth.Data.Seeding;
@@ -714,7 +713,7 @@ public class ZallelorAuthSeeder
         }
         
         // Second pass: Create User API keys
-        foreach (var apiKeyCfg in _options.ApiKeys.Where(ak => ak.KeyType == ApiKeyType.User))
+        foreach (var apiKeyCfg in _options.ApiKeys.Where(ak => ak.KeyType == ApiKeyType.UserAssociated))
         {
             var user = await userManager.FindByNameAsync(apiKeyCfg.Username!);
             if (user == null)

@@ -1,8 +1,3 @@
-using Zallelor.Auth.Core.Features.EmailSender;
-using Zallelor.Auth.Core.Features.Lockout;
-using Zallelor.Auth.Core.Features.PasswordPolicy;
-using Zallelor.Auth.Core.Features.TwoFactor;
-
 namespace Zallelor.Auth.Core.Features.Auth;
 
 /// <summary>

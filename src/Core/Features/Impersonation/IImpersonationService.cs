@@ -12,13 +12,13 @@ public interface IImpersonationService
     /// </summary>
     /// <param name="targetUserId">なりすます対象のユーザーID</param>
     /// <returns>成功/失敗を表すタプル</returns>
-    Task<(bool Success, string Message)> ImpersonateUserAsync(string targetUserId);
+    Task<(bool Success, string? Token)> ImpersonateUserAsync(string targetUserId);
 
     /// <summary>
     /// なりすましを終了
     /// </summary>
     /// <returns>成功/失敗を表すタプル</returns>
-    Task<(bool Success, string Message)> EndImpersonationAsync();
+    Task<(bool Success, string? Token)> EndImpersonationAsync();
 
     /// <summary>
     /// 現在なりすまし中かどうか

@@ -8,7 +8,6 @@ using System.Security.Claims;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Identity.EntityFrameworkCore;
 using Zallelor.Auth.Core.Features.Auth.Models;
-using Zallelor.Auth.Core.Features.Permissions.Models;
 using Zallelor.Auth.Core.Features.ApiKeys;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -19,7 +18,7 @@ namespace Zallelor.Auth.Core.Features.Impersonation;
 /// Service for managing user impersonation functionality with a custom user type.
 /// </summary>
 public class ImpersonationService<TUser> : ImpersonationService<ZallelorAuthDbContext, TUser, ZallelorRole, ZallelorPermission, ZallelorApiKey>, IImpersonationService 
-    where TUser : ZallelorUser, new()
+    where TUser : IdentityUser, new()
 {
     /// <summary>
     /// Creates a new instance of the ImpersonationService.

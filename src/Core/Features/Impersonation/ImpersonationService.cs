@@ -12,8 +12,8 @@ namespace Zallelor.Auth.Core.Features.Impersonation;
 
 public class ImpersonationService<TContext, TUser, TRole, TPermission, TApiKey> : IImpersonationService
     where TContext : DbContext
-    where TUser : ZallelorUser, new()
-    where TRole : ZallelorRole, new()
+    where TUser : IdentityUser, new()
+    where TRole : IdentityRole, new()
     where TPermission : class, new()
     where TApiKey : class, new()
 {
@@ -174,7 +174,7 @@ public class ImpersonationService<TContext, TUser, TRole, TPermission, TApiKey> 
     public virtual async Task<ZallelorUser?> GetImpersonatedUserAsync()
     {
         var user = await GetTypedImpersonatedUserAsync();
-        // TUser derives from ZallelorUser, so this cast never turns a found user into null.
+        // A user whose type does not derive from ZallelorUser comes back as null.
         return user as ZallelorUser;
     }
 

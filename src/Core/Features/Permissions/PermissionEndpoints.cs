@@ -6,7 +6,6 @@ using Microsoft.AspNetCore.Routing;
 using Microsoft.Extensions.Logging;
 using Zallelor.Auth.Core.Entities;
 using Zallelor.Auth.Core.Models;
-using Zallelor.Auth.Core.Models.Responses;
 using Zallelor.Auth.Core.Endpoints;
 using Zallelor.Auth.Core.Features.Permissions;
 using System.Linq; // Added for Linq methods

@@ -1,0 +1,24 @@
+using Zallelor.Auth.Core.Extensions;
+using Zallelor.Auth.Data;
+using Zallelor.Auth.Data.Extensions;
+using Zallelor.Auth.Data.Seeding;
+
+var builder = WebApplication.CreateBuilder(args);
+
+// The store comes from configuration (Database:DbType, Database:ConnectionString).
+builder.Services.AddZallelorAuthDbContext(
+    db => builder.Configuration.GetSection("Database").Bind(db),
+    auth => builder.Configuration.GetSection("Authentication").Bind(auth));
+builder.Services.AddZallelorAuth(builder.Configuration);
+builder.Services.AddZallelorAuthorization();
+
+var app = builder.Build();
+
+app.UseZallelorAuthDatabase();
+await app.SeedZallelorAuthDataAsync();
+app.UseZallelorAuth(builder.Configuration);
+app.MapZallelorDefaultEndpoints();
+
+app.Run();
+
+public partial class Program;
