@@ -14,6 +14,7 @@ using Microsoft.AspNetCore.Identity;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Options;
 using Microsoft.IdentityModel.Tokens;
 using System.Text;
@@ -396,9 +397,9 @@ public static class AuthServiceExtensions
     }
 
     /// <summary>
-    /// Each enabled provider adds its own scoped IAuthService. When several are enabled, resolving
-    /// a single IAuthService yields the last one added, in the order JWT, cookie, OpenID, API key;
-    /// IEnumerable&lt;IAuthService&gt; yields all of them.
+    /// Each enabled provider adds its own scoped service. A single IAuthService resolves to the
+    /// first enabled one in the order JWT, cookie, OpenID, API key, so login and refresh go
+    /// through a password service whenever one is on.
     /// </summary>
     private static IServiceCollection ConfigureZallelorAuthServices<TContext, TUser, TRole, TPermission, TApiKey>(IServiceCollection services, AuthOptions authOptions)
         where TContext : DbContext
@@ -409,9 +410,9 @@ public static class AuthServiceExtensions
     {
         services.AddZallelorAuthCoreServices<TContext, TUser, TRole, TPermission, TApiKey>();
 
-        // AddAuthentication is called with no default scheme, so the schemes added below must be
-        // named explicitly by callers or set elsewhere.
-        var authenticationBuilder = services.AddAuthentication();
+        // Requests authenticate with a bearer token when JWT is on, else with the Identity cookie.
+        var authenticationBuilder = services.AddAuthentication(options =>
+            options.DefaultScheme = authOptions.EnableJWT ? JwtBearerDefaults.AuthenticationScheme : IdentityConstants.ApplicationScheme);
 
         if (authOptions.EnableJWT)
         {
@@ -423,6 +424,8 @@ public static class AuthServiceExtensions
                 opt.Issuer = authOptions.JwtOptions?.Issuer ?? "";
                 opt.Audience = authOptions.JwtOptions?.Audience ?? "";
                 opt.ExpirationMinutes = authOptions.JwtOptions?.ExpirationMinutes ?? 30;
+                opt.RefreshTokenExpirationDays = authOptions.JwtOptions?.RefreshTokenExpirationDays ?? 7;
+                opt.EnableRefreshTokens = authOptions.JwtOptions?.EnableRefreshTokens ?? true;
             });
 
             authenticationBuilder.AddJwtBearer(options =>
@@ -473,7 +476,7 @@ public static class AuthServiceExtensions
                 options.ExpireTimeSpan = TimeSpan.FromMinutes(authOptions.CookieOptions?.ExpirationMinutes ?? 30);
             });
 
-            services.AddScoped<IAuthService, CookieAuthService<TContext, TUser, TRole, TPermission, TApiKey>>();
+            services.TryAddScoped<IAuthService, CookieAuthService<TContext, TUser, TRole, TPermission, TApiKey>>();
         }
 
         if (authOptions.EnableOpenID)
@@ -509,7 +512,8 @@ public static class AuthServiceExtensions
                 }
             });
 
-            services.AddScoped<IAuthService, OpenIdAuthService<TContext, TUser, TRole, TPermission, TApiKey>>();
+            services.AddScoped<OpenIdAuthService<TContext, TUser, TRole, TPermission, TApiKey>>();
+            services.TryAddScoped<IAuthService>(sp => sp.GetRequiredService<OpenIdAuthService<TContext, TUser, TRole, TPermission, TApiKey>>());
         }
 
         if (authOptions.EnableApiKey)
@@ -519,7 +523,8 @@ public static class AuthServiceExtensions
                 opt.HeaderName = authOptions.ApiKeyOptions?.HeaderName ?? "X-Api-Key";
             });
 
-            services.AddScoped<IAuthService, ApiKeyAuthService<TContext, TUser, TRole, TPermission, TApiKey>>();
+            services.AddScoped<ApiKeyAuthService<TContext, TUser, TRole, TPermission, TApiKey>>();
+            services.TryAddScoped<IAuthService>(sp => sp.GetRequiredService<ApiKeyAuthService<TContext, TUser, TRole, TPermission, TApiKey>>());
         }
 
         // For the Action overloads this registers the generic service in addition to the

@@ -234,6 +234,8 @@ public static class DatabaseExtensions
         // UserManager and SignInManager. Resolving a single instance picks the last registration,
         // which is scoped, one per request.
         services.AddScoped<SignInManager<TUser>>();
+        // SignInManager signs in and out through Identity's cookie schemes.
+        services.AddAuthentication().AddIdentityCookies();
 
         // Cookie authentication (optional)
         if (authOptions.EnableCookie)

@@ -201,10 +201,7 @@ namespace Zallelor.Auth.Core.Features.Auth
             }
 
             // Find user by refresh token claim
-            var users = _userManager.Users.AsEnumerable();
-            var user = users.FirstOrDefault(u => 
-                _userManager.GetClaimsAsync(u).Result.Any(c => 
-                    c.Type == "refresh_token" && c.Value == refreshToken));
+            var user = (await _userManager.GetUsersForClaimAsync(new Claim("refresh_token", refreshToken))).FirstOrDefault();
 
             if (user == null)
             {

@@ -1,0 +1,79 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
+
+namespace Zallelor.Auth.Tests;
+
+public class SignInTests
+{
+    [Theory]
+    [InlineData(true, false, false)]
+    [InlineData(false, true, false)]
+    [InlineData(true, true, false)]
+    [InlineData(true, false, true)]
+    public async Task Register_login_me_and_logout_work_under_each_provider_setting(bool jwt, bool cookie, bool apiKey)
+    {
+        using var factory = new ExampleFactory(new()
+        {
+            ["Authentication:EnableJWT"] = jwt.ToString(),
+            ["Authentication:EnableCookie"] = cookie.ToString(),
+            ["Authentication:EnableApiKey"] = apiKey.ToString(),
+        });
+        var client = factory.CreateClient();
+
+        var register = await client.PostAsJsonAsync("/api/auth/register", new { username = "bob", email = "bob@example.com", password = "Bob12345!" });
+        Assert.Equal(HttpStatusCode.Created, register.StatusCode);
+        var wrong = await client.PostAsJsonAsync("/api/auth/login", new { username = "bob", password = "wrong" });
+        Assert.Equal(HttpStatusCode.Unauthorized, wrong.StatusCode);
+
+        var login = await factory.LoginAsync(client, "bob", "Bob12345!");
+        if (jwt)
+        {
+            client.DefaultRequestHeaders.Authorization = new("Bearer", login.GetProperty("token").GetString());
+        }
+        var me = await client.GetFromJsonAsync<JsonElement>("/api/auth/me");
+        Assert.Equal("bob", me.GetProperty("username").GetString());
+        Assert.Contains("User", me.GetProperty("roles").EnumerateArray().Select(r => r.GetString()));
+
+        Assert.Equal(HttpStatusCode.OK, (await client.PostAsync("/api/auth/logout", null)).StatusCode);
+        if (cookie && !jwt)
+        {
+            // Logout ends the cookie session.
+            client.DefaultRequestHeaders.Authorization = null;
+            Assert.NotEqual(HttpStatusCode.OK, (await client.GetAsync("/api/auth/me")).StatusCode);
+        }
+    }
+
+    [Theory]
+    [InlineData(false, false)]
+    [InlineData(true, false)]
+    [InlineData(false, true)]
+    public async Task Refresh_token_gives_a_new_pair_and_a_used_one_is_refused(bool cookie, bool apiKey)
+    {
+        using var factory = new ExampleFactory(new()
+        {
+            ["Authentication:EnableCookie"] = cookie.ToString(),
+            ["Authentication:EnableApiKey"] = apiKey.ToString(),
+        });
+        var client = factory.CreateClient();
+        var first = (await factory.LoginAsync(client)).GetProperty("refreshToken").GetString();
+
+        var second = await RefreshAsync(client, first);
+        Assert.Equal(HttpStatusCode.OK, second.StatusCode);
+        var secondToken = (await second.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("refreshToken").GetString();
+        Assert.NotEqual(first, secondToken);
+        Assert.Equal(HttpStatusCode.OK, (await RefreshAsync(client, secondToken)).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await RefreshAsync(client, first)).StatusCode);
+    }
+
+    [Fact]
+    public async Task Refresh_token_settings_reach_the_jwt_service()
+    {
+        using var factory = new ExampleFactory(new() { ["Jwt:EnableRefreshTokens"] = "false" });
+        var login = await factory.LoginAsync(factory.CreateClient());
+        Assert.Equal(JsonValueKind.Null, login.GetProperty("refreshToken").ValueKind);
+    }
+
+    private static Task<HttpResponseMessage> RefreshAsync(HttpClient client, string? refreshToken) =>
+        client.PostAsJsonAsync("/api/auth/refresh-token", new { refreshToken });
+}
