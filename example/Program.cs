@@ -17,7 +17,8 @@ var app = builder.Build();
 app.UseZallelorAuthDatabase();
 await app.SeedZallelorAuthDataAsync();
 app.UseZallelorAuth(builder.Configuration);
-app.MapZallelorDefaultEndpoints();
+// Endpoint options (RoutePrefix, Enable*Endpoints, ...) may come from the Endpoints section.
+app.MapZallelorDefaultEndpoints(o => builder.Configuration.GetSection("Endpoints").Bind(o));
 
 app.Run();
 

@@ -443,7 +443,7 @@ public class EntityFrameworkZallelorAuthRepository<TContext, TUser, TRole, TPerm
 	{
 		var rolePermissionType = typeof(TPermission).GetProperty("Roles") != null;
 
-		if (!rolePermissionType)
+		if (rolePermissionType)
 		{
 			return await context.Set<TPermission>()
 				.Where(p => EF.Property<IEnumerable<TRole>>(p, "Roles").Any(r => EF.Property<string>(r, "Id") == roleId))
@@ -451,7 +451,10 @@ public class EntityFrameworkZallelorAuthRepository<TContext, TUser, TRole, TPerm
 		}
 		else
 		{
-			return await context.Set<TPermission>().ToListAsync();
+			return (await context.Set<ZallelorRolePermission>()
+				.Where(rp => rp.RoleId == roleId)
+				.Select(rp => rp.Permission)
+				.ToListAsync()).Cast<TPermission>();
 		}
 	}
 
@@ -574,6 +577,11 @@ public class EntityFrameworkZallelorAuthRepository<TContext, TUser, TRole, TPerm
 				});
 			}
 
+			// An existing link is left as it is, so assigning twice is harmless.
+			if (!await context.Set<ZallelorRolePermission>().AnyAsync(rp => rp.RoleId == roleId && rp.PermissionId == permissionId))
+			{
+				context.Add(new ZallelorRolePermission { RoleId = roleId, PermissionId = permissionId });
+			}
 			await context.SaveChangesAsync();
 			return IdentityResult.Success;
 		}
@@ -599,6 +607,7 @@ public class EntityFrameworkZallelorAuthRepository<TContext, TUser, TRole, TPerm
 	{
 		try
 		{
+			context.RemoveRange(context.Set<ZallelorRolePermission>().Where(rp => rp.RoleId == roleId && rp.PermissionId == permissionId));
 			await context.SaveChangesAsync();
 			return IdentityResult.Success;
 		}
@@ -621,7 +630,12 @@ public class EntityFrameworkZallelorAuthRepository<TContext, TUser, TRole, TPerm
 	/// </returns>
 	public async Task<IEnumerable<TPermission>> GetUserPermissionsAsync(string userId)
 	{
-		return await Task.FromResult(Enumerable.Empty<TPermission>());
+		// Only the permissions granted to the user directly; those of the user's roles come from
+		// GetRolePermissionsAsync.
+		return (await context.Set<ZallelorUserPermission>()
+			.Where(up => up.UserId == userId)
+			.Select(up => up.Permission)
+			.ToListAsync()).Cast<TPermission>();
 	}
 
 	/// <summary>
@@ -658,6 +672,10 @@ public class EntityFrameworkZallelorAuthRepository<TContext, TUser, TRole, TPerm
 				});
 			}
 
+			if (!await context.Set<ZallelorUserPermission>().AnyAsync(up => up.UserId == userId && up.PermissionId == permissionId))
+			{
+				context.Add(new ZallelorUserPermission { UserId = userId, PermissionId = permissionId });
+			}
 			await context.SaveChangesAsync();
 			return IdentityResult.Success;
 		}
@@ -683,6 +701,7 @@ public class EntityFrameworkZallelorAuthRepository<TContext, TUser, TRole, TPerm
 	{
 		try
 		{
+			context.RemoveRange(context.Set<ZallelorUserPermission>().Where(up => up.UserId == userId && up.PermissionId == permissionId));
 			await context.SaveChangesAsync();
 			return IdentityResult.Success;
 		}
@@ -877,7 +896,12 @@ public class EntityFrameworkZallelorAuthRepository<TContext, TUser, TRole, TPerm
 	/// </returns>
 	public async Task<IdentityResult> AssignRoleToApiKeyAsync(int apiKeyId, string roleId)
 	{
-		return await Task.FromResult(IdentityResult.Success);
+		if (!await context.Set<ZallelorApiKeyRole>().AnyAsync(ar => ar.ApiKeyId == apiKeyId && ar.RoleId == roleId))
+		{
+			context.Add(new ZallelorApiKeyRole { ApiKeyId = apiKeyId, RoleId = roleId });
+			await context.SaveChangesAsync();
+		}
+		return IdentityResult.Success;
 	}
 
 	/// <summary>
@@ -890,7 +914,8 @@ public class EntityFrameworkZallelorAuthRepository<TContext, TUser, TRole, TPerm
 	/// </returns>
 	public async Task<IdentityResult> RemoveRoleFromApiKeyAsync(int apiKeyId, string roleId)
 	{
-		return await Task.FromResult(IdentityResult.Success);
+		await context.Set<ZallelorApiKeyRole>().Where(ar => ar.ApiKeyId == apiKeyId && ar.RoleId == roleId).ExecuteDeleteAsync();
+		return IdentityResult.Success;
 	}
 
 	/// <summary>
@@ -902,7 +927,10 @@ public class EntityFrameworkZallelorAuthRepository<TContext, TUser, TRole, TPerm
 	/// </returns>
 	public async Task<IEnumerable<TRole>> GetApiKeyRolesAsync(int apiKeyId)
 	{
-		return await Task.FromResult(Enumerable.Empty<TRole>());
+		return (await context.Set<ZallelorApiKeyRole>()
+			.Where(ar => ar.ApiKeyId == apiKeyId)
+			.Select(ar => ar.Role)
+			.ToListAsync()).Cast<TRole>();
 	}
 
 	/// <summary>
@@ -915,7 +943,12 @@ public class EntityFrameworkZallelorAuthRepository<TContext, TUser, TRole, TPerm
 	/// </returns>
 	public async Task<IdentityResult> AssignPermissionToApiKeyAsync(int apiKeyId, int permissionId)
 	{
-		return await Task.FromResult(IdentityResult.Success);
+		if (!await context.Set<ZallelorApiKeyPermission>().AnyAsync(ap => ap.ApiKeyId == apiKeyId && ap.PermissionId == permissionId))
+		{
+			context.Add(new ZallelorApiKeyPermission { ApiKeyId = apiKeyId, PermissionId = permissionId });
+			await context.SaveChangesAsync();
+		}
+		return IdentityResult.Success;
 	}
 
 	/// <summary>
@@ -928,7 +961,8 @@ public class EntityFrameworkZallelorAuthRepository<TContext, TUser, TRole, TPerm
 	/// </returns>
 	public async Task<IdentityResult> RemovePermissionFromApiKeyAsync(int apiKeyId, int permissionId)
 	{
-		return await Task.FromResult(IdentityResult.Success);
+		await context.Set<ZallelorApiKeyPermission>().Where(ap => ap.ApiKeyId == apiKeyId && ap.PermissionId == permissionId).ExecuteDeleteAsync();
+		return IdentityResult.Success;
 	}
 
 	/// <summary>
@@ -940,6 +974,9 @@ public class EntityFrameworkZallelorAuthRepository<TContext, TUser, TRole, TPerm
 	/// </returns>
 	public async Task<IEnumerable<TPermission>> GetApiKeyPermissionsAsync(int apiKeyId)
 	{
-		return await Task.FromResult(Enumerable.Empty<TPermission>());
+		return (await context.Set<ZallelorApiKeyPermission>()
+			.Where(ap => ap.ApiKeyId == apiKeyId)
+			.Select(ap => ap.Permission)
+			.ToListAsync()).Cast<TPermission>();
 	}
 }

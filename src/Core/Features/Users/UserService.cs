@@ -155,10 +155,13 @@ public class UserService<TContext, TUser, TRole, TPermission, TApiKey> : IUserSe
 
     public async Task<List<ZallelorPermission>> GetEffectivePermissionsAsync(string userId)
     {
-        // This returns the same directly assigned permissions as GetPermissionsAsync; nothing is
-        // added from roles here.
-        var userPermissions = await repository.GetUserPermissionsAsync(userId);
-        return userPermissions.Select(ConvertToZallelorPermission).ToList();
+        // Direct permissions plus those of each of the user's roles, each permission once.
+        var userPermissions = (await repository.GetUserPermissionsAsync(userId)).ToList();
+        foreach (var role in await repository.GetUserRolesAsync(userId))
+        {
+            userPermissions.AddRange(await repository.GetRolePermissionsAsync(role.Id));
+        }
+        return userPermissions.Select(ConvertToZallelorPermission).DistinctBy(p => p.Id).ToList();
     }
 
     public async Task<List<ZallelorUser>> GetAllUsersAsync(int limit = 100, int offset = 0)
