@@ -1,3 +1,4 @@
+using Zallelor.Auth.Core.Entities;
 using Zallelor.Auth.Core.Extensions;
 using Zallelor.Auth.Data;
 using Zallelor.Auth.Data.Extensions;
@@ -19,6 +20,12 @@ await app.SeedZallelorAuthDataAsync();
 app.UseZallelorAuth(builder.Configuration);
 // Endpoint options (RoutePrefix, Enable*Endpoints, ...) may come from the Endpoints section.
 app.MapZallelorDefaultEndpoints(o => builder.Configuration.GetSection("Endpoints").Bind(o));
+
+// A host's own endpoint: with Authentication:EnableApiKey, a valid key sent in the ApiKey:HeaderName
+// header reaches HttpContext.Items.
+app.MapGet("/api-key-info", (HttpContext context) => context.Items["ApiKey"] is ZallelorApiKey apiKey
+    ? Results.Ok(new { apiKey.Name, AuthMethod = context.Items["AuthMethod"] })
+    : Results.Unauthorized());
 
 app.Run();
 

@@ -528,10 +528,11 @@ public static class AuthServiceExtensions
         }
 
         // For the Action overloads this registers the generic service in addition to the
-        // non-generic one registered by the caller.
+        // non-generic one registered by the caller. IImpersonationService resolves to this one.
         if (authOptions.EnableImpersonation)
         {
             services.AddScoped<ImpersonationService<TContext, TUser, TRole, TPermission, TApiKey>>();
+            services.AddScoped<IImpersonationService>(sp => sp.GetRequiredService<ImpersonationService<TContext, TUser, TRole, TPermission, TApiKey>>());
         }
 
         return services;
@@ -614,11 +615,9 @@ public static class AuthServiceExtensions
         {
             using (var scope = app.ApplicationServices.CreateScope())
             {
-                // Only the non-generic ImpersonationService is looked up, and GetService returns
-                // null when it is not registered. Only the AddZallelorAuth(Action<AuthOptions>)
-                // overload registers that type, so with the other overloads the impersonation
-                // middleware and UI are silently skipped even when the flag is on.
-                var impersonationService = scope.ServiceProvider.GetService<ImpersonationService>();
+                // GetService returns null when no impersonation service is registered, and the
+                // impersonation middleware and UI are then skipped.
+                var impersonationService = scope.ServiceProvider.GetService<IImpersonationService>();
                 if (impersonationService != null)
                 {
                     app.UseImpersonation();

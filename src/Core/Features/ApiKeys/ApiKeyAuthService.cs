@@ -52,8 +52,8 @@ public class ApiKeyAuthService<TContext, TUser, TRole, TPermission, TApiKey> : I
         }
 
         // Get the user associated with the API key
-        ZallelorUser? user = apiKeyEntity.User;
-        // A key whose owner was not loaded is treated the same as a disabled account.
+        ZallelorUser? user = apiKeyEntity.User ?? (apiKeyEntity.UserId == null ? null : await _userService.FindByIdAsync(apiKeyEntity.UserId));
+        // A key without an owner is treated the same as a disabled account.
         if (user == null || !user.IsActive)
         {
             return new Auth.AuthResult { Succeeded = false, ErrorMessage = "Account is disabled" };

@@ -100,7 +100,7 @@ public static class ApiKeyEndpoints
             {
                 apiKey.Id,
                 apiKey.Name,
-                Key = apiKey.KeyHash,
+                Key = apiKey.PlainTextKey,
                 apiKey.CreatedAt,
                 apiKey.ExpiresAt,
                 apiKey.IsActive
@@ -210,7 +210,7 @@ public static class ApiKeyEndpoints
             {
                 apiKey.Id,
                 apiKey.Name,
-                Key = apiKey.KeyHash,
+                Key = apiKey.PlainTextKey,
                 apiKey.CreatedAt,
                 apiKey.ExpiresAt,
                 apiKey.IsActive

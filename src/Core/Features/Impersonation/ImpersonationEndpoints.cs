@@ -17,8 +17,8 @@ namespace Zallelor.Auth.Core.Features.Impersonation
             var groupBuilder = builder.MapGroup($"{routePrefix}/impersonation");
             groupBuilder.WithTags("User Impersonation");
 
-            // This option only adds a group-wide policy; start, end and status each set their own
-            // authorization below regardless of it.
+            // This option only adds a policy to the group of /start, which also sets its own; /end
+            // and /status, in their own group, serve the impersonated session.
             if (options.RequireAuthorizationForImpersonationEndpoints)
             {
                 groupBuilder.RequireAuthorization(policy =>
@@ -56,8 +56,11 @@ namespace Zallelor.Auth.Core.Features.Impersonation
                 )
             ); // Adding final RequireAuthorization to ensure it's applied
 
+            var sessionGroupBuilder = builder.MapGroup($"{routePrefix}/impersonation");
+            sessionGroupBuilder.WithTags("User Impersonation");
+
             // End impersonation
-            groupBuilder.MapPost("/end", async ([FromServices] IImpersonationService impersonationService) =>
+            sessionGroupBuilder.MapPost("/end", async ([FromServices] IImpersonationService impersonationService) =>
             {
                 // End only needs an authenticated caller, since the caller is then the
                 // impersonated user, not the administrator.
@@ -77,7 +80,7 @@ namespace Zallelor.Auth.Core.Features.Impersonation
             .RequireAuthorization();
 
             // Get impersonation status
-            groupBuilder.MapGet("/status", async ([FromServices] IImpersonationService impersonationService, HttpContext httpContext) =>
+            sessionGroupBuilder.MapGet("/status", async ([FromServices] IImpersonationService impersonationService, HttpContext httpContext) =>
             {
                 // Status checks only that the cookie exists; either user may come back null when
                 // the cookie cannot be read or a user no longer exists.

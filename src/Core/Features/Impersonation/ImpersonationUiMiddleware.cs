@@ -11,7 +11,7 @@ namespace Zallelor.Auth.Core.Features.Impersonation;
 public class ImpersonationUiMiddleware
 {
     /// <summary>
-    /// Next stage of the pipeline; the headers below are added only after it returns.
+    /// Next stage of the pipeline; the headers below are added when its response starts.
     /// </summary>
     private readonly RequestDelegate _next;
     
@@ -31,34 +31,35 @@ public class ImpersonationUiMiddleware
     /// <returns>A task that represents the asynchronous operation.</returns>
     public async Task InvokeAsync(HttpContext context)
     {
-        // Process the request through the next middleware first to ensure
-        // that any impersonation is fully processed
-        await _next(context);
-        
-        // Check if there's an impersonation in progress
-        if (context.Items.TryGetValue("IsImpersonating", out var isImpersonating) && 
-            isImpersonating is bool && (bool)isImpersonating)
+        // The headers are added when the response starts, since they can't be changed after that.
+        context.Response.OnStarting(() =>
         {
-            // Add header to indicate impersonation
-            context.Response.Headers.Append("X-Impersonating", "true");
-            
-            // Add headers with user information if available
-            if (context.Items.TryGetValue("OriginalUser", out var originalUserObj) && 
-                originalUserObj is ZallelorUser originalUser)
+            // Check if there's an impersonation in progress
+            if (context.Items.TryGetValue("IsImpersonating", out var isImpersonating) && 
+                isImpersonating is bool && (bool)isImpersonating)
             {
-                // The headers are added after the rest of the pipeline has run, so they appear
-                // only if the response has not started streaming by then. A user with no UserName
-                // still gets the header, with an empty value.
-                context.Response.Headers.Append("X-Original-User", originalUser.UserName ?? string.Empty);
-            }
+                // Add header to indicate impersonation
+                context.Response.Headers.Append("X-Impersonating", "true");
             
-            // Each user header is independent: X-Impersonating is sent whenever the flag is true,
-            // even when neither user object is present in Items or is a ZallelorUser.
-            if (context.Items.TryGetValue("ImpersonatedUser", out var impersonatedUserObj) && 
-                impersonatedUserObj is ZallelorUser impersonatedUser)
-            {
-                context.Response.Headers.Append("X-Impersonated-User", impersonatedUser.UserName ?? string.Empty);
+                // Add headers with user information if available
+                if (context.Items.TryGetValue("OriginalUser", out var originalUserObj) && 
+                    originalUserObj is ZallelorUser originalUser)
+                {
+                    // A user with no UserName still gets the header, with an empty value.
+                    context.Response.Headers.Append("X-Original-User", originalUser.UserName ?? string.Empty);
+                }
+            
+                // Each user header is independent: X-Impersonating is sent whenever the flag is true,
+                // even when neither user object is present in Items or is a ZallelorUser.
+                if (context.Items.TryGetValue("ImpersonatedUser", out var impersonatedUserObj) && 
+                    impersonatedUserObj is ZallelorUser impersonatedUser)
+                {
+                    context.Response.Headers.Append("X-Impersonated-User", impersonatedUser.UserName ?? string.Empty);
+                }
             }
-        }
+            return Task.CompletedTask;
+        });
+
+        await _next(context);
     }
 } 
