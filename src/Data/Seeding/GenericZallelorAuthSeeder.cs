@@ -44,17 +44,21 @@ public class GenericZallelorAuthSeeder<TUser, TRole, TContext>
                 // The transaction is rolled back on any exception, which is then rethrown. The
                 // outer catch decides whether it is logged only or surfaced. With ThrowOnError
                 // false, the failed run is swallowed after the rollback.
-                await using var transaction = await context.Database.BeginTransactionAsync();
-                try
+                // A retrying execution strategy runs the transaction as one retriable unit.
+                await context.Database.CreateExecutionStrategy().ExecuteAsync(async () =>
                 {
-                    await SeedDataAsync(scope.ServiceProvider);
-                    await transaction.CommitAsync();
-                }
-                catch
-                {
-                    await transaction.RollbackAsync();
-                    throw;
-                }
+                    await using var transaction = await context.Database.BeginTransactionAsync();
+                    try
+                    {
+                        await SeedDataAsync(scope.ServiceProvider);
+                        await transaction.CommitAsync();
+                    }
+                    catch
+                    {
+                        await transaction.RollbackAsync();
+                        throw;
+                    }
+                });
             }
             else
             {

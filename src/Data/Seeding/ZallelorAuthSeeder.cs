@@ -62,17 +62,21 @@ public class ZallelorAuthSeeder
             if (_options.UseTransaction)
             {
                 // Use transaction for data integrity
-                await using var transaction = await dbContext.Database.BeginTransactionAsync();
-                try
+                // A retrying execution strategy runs the transaction as one retriable unit.
+                await dbContext.Database.CreateExecutionStrategy().ExecuteAsync(async () =>
                 {
-                    await SeedDataAsync(scope.ServiceProvider);
-                    await transaction.CommitAsync();
-                }
-                catch
-                {
-                    await transaction.RollbackAsync();
-                    throw;
-                }
+                    await using var transaction = await dbContext.Database.BeginTransactionAsync();
+                    try
+                    {
+                        await SeedDataAsync(scope.ServiceProvider);
+                        await transaction.CommitAsync();
+                    }
+                    catch
+                    {
+                        await transaction.RollbackAsync();
+                        throw;
+                    }
+                });
             }
             else
             {

@@ -1,0 +1,95 @@
+using System.Data.Common;
+using System.Net.Http.Json;
+using System.Text.Json;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.TestHost;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Diagnostics;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Storage;
+using Microsoft.Extensions.DependencyInjection;
+using Zallelor.Auth.Data;
+using Zallelor.Auth.Data.Context;
+using Zallelor.Auth.Data.Extensions;
+
+namespace Zallelor.Auth.Tests;
+
+/// <summary>
+/// PostgreSQL and MariaDB run on this machine (.ci/databases starts them).
+/// </summary>
+public class StoreTests
+{
+    [Theory]
+    [InlineData("PostgreSQL", "Host=127.0.0.1;Port=5432;Username=postgres;Password=postgres")]
+    [InlineData("MySQL", "Server=127.0.0.1;Port=3306;User=zal;Password=zal")]
+    public async Task Example_migrates_seeds_logs_in_and_refreshes_on_a_server_store(string dbType, string server)
+    {
+        using var factory = new ExampleFactory(new()
+        {
+            ["Database:DbType"] = dbType,
+            ["Database:ConnectionString"] = $"{server};Database=zallelor_{Guid.NewGuid():N}",
+        });
+        var host = factory.WithWebHostBuilder(b => b.ConfigureTestServices(services =>
+            services.ConfigureDbContext<ZallelorAuthDbContext>(o => o.AddInterceptors(new MariaDbLockInterceptor()))));
+        try
+        {
+            var client = host.CreateClient();
+            var login = await factory.LoginAsync(client);
+            var refresh = await client.PostAsJsonAsync("/api/auth/refresh-token", new { refreshToken = login.GetProperty("refreshToken").GetString() });
+            refresh.EnsureSuccessStatusCode();
+            Assert.False(string.IsNullOrEmpty((await refresh.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("token").GetString()));
+        }
+        finally
+        {
+            using var scope = host.Services.CreateScope();
+            await scope.ServiceProvider.GetRequiredService<ZallelorAuthDbContext>().Database.EnsureDeletedAsync();
+        }
+    }
+
+    [Fact]
+    public void SqlServer_registration_has_its_retry_settings_and_a_migration_script_that_creates_the_tables()
+    {
+        var services = new ServiceCollection();
+        services.AddLogging();
+        services.AddZallelorAuthDbContext(db =>
+        {
+            db.DbType = DbType.SqlServer;
+            db.ConnectionString = "Server=127.0.0.1;Database=zallelor;User Id=sa;Password=unused;TrustServerCertificate=true";
+            db.MaxRetryCount = 4;
+        });
+        using var scope = services.BuildServiceProvider().CreateScope();
+        var context = scope.ServiceProvider.GetRequiredService<ZallelorAuthDbContext>();
+
+        Assert.Equal("Microsoft.EntityFrameworkCore.SqlServer", context.Database.ProviderName);
+        var strategy = Assert.IsType<SqlServerRetryingExecutionStrategy>(context.Database.CreateExecutionStrategy());
+        Assert.Equal(4, typeof(ExecutionStrategy).GetProperty("MaxRetryCount", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public)!.GetValue(strategy));
+        var script = context.GetService<IMigrator>().GenerateScript();
+        Assert.Contains("CREATE TABLE [ZallelorUsers]", script);
+        Assert.Contains("[Id] int NOT NULL IDENTITY", script);
+        Assert.Contains("CREATE UNIQUE INDEX [UserNameIndex] ON [ZallelorUsers] ([NormalizedUserName]);", script);
+    }
+
+    /// <summary>
+    /// MariaDB answers the MySQL provider's migration lock, GET_LOCK(name, -1), with NULL where
+    /// MySQL waits, and with an INT where MySQL gives a BIGINT; the lock is asked for with a finite wait
+    /// and a BIGINT answer instead.
+    /// </summary>
+    private sealed class MariaDbLockInterceptor : DbCommandInterceptor
+    {
+        private static void Rewrite(DbCommand command) =>
+            command.CommandText = command.CommandText.Replace("GET_LOCK('__EFMigrationsLock',-1)", "(GET_LOCK('__EFMigrationsLock',3600) + 10000000000 - 10000000000)");
+
+        public override InterceptionResult<object> ScalarExecuting(DbCommand command, CommandEventData eventData, InterceptionResult<object> result)
+        {
+            Rewrite(command);
+            return result;
+        }
+
+        public override ValueTask<InterceptionResult<object>> ScalarExecutingAsync(DbCommand command, CommandEventData eventData, InterceptionResult<object> result, CancellationToken cancellationToken = default)
+        {
+            Rewrite(command);
+            return ValueTask.FromResult(result);
+        }
+    }
+}
