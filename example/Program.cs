@@ -16,7 +16,17 @@ builder.Services.AddZallelorAuthorization();
 var app = builder.Build();
 
 app.UseZallelorAuthDatabase();
-await app.SeedZallelorAuthDataAsync();
+// Seed:Source picks the seed: the built-in defaults, a YAML or JSON file (Seed:File, by default
+// seed.yaml or seed.json beside this file) or the ZALLELOR_AUTH_* environment variables.
+var seedSource = builder.Configuration["Seed:Source"];
+var seedFile = Path.Combine(app.Environment.ContentRootPath, builder.Configuration["Seed:File"] ?? $"seed.{seedSource?.ToLowerInvariant()}");
+switch (seedSource)
+{
+    case "Yaml": await app.SeedZallelorAuthDataFromYamlAsync(seedFile); break;
+    case "Json": await app.SeedZallelorAuthDataFromJsonAsync(seedFile); break;
+    case "Environment": await app.SeedZallelorAuthDataFromEnvironmentAsync(); break;
+    default: await app.SeedZallelorAuthDataAsync(); break;
+}
 app.UseZallelorAuth(builder.Configuration);
 // Endpoint options (RoutePrefix, Enable*Endpoints, ...) may come from the Endpoints section.
 app.MapZallelorDefaultEndpoints(o => builder.Configuration.GetSection("Endpoints").Bind(o));

@@ -745,7 +745,7 @@ public class ZallelorAuthSeeder
                     else
                     {
                         // A specific value is provided, so the key hash is replaced with that value's hash
-                        await CreateApiKeyWithValueAsync(userService, user.Id, apiKeyCfg.Name, apiKeyCfg.Value, apiKeyCfg.ExpiresAt);
+                        await CreateApiKeyWithValueAsync(dbContext, userService, user.Id, apiKeyCfg.Name, apiKeyCfg.Value, apiKeyCfg.ExpiresAt);
                     }
 
                     _logger?.LogInformation("Created API key: {ApiKeyName} for user {Username}", apiKeyCfg.Name, user.UserName);
@@ -817,15 +817,14 @@ public class ZallelorAuthSeeder
     /// <summary>
     /// Creates an API key with a specific value (for seeding purposes)
     /// </summary>
-    private async Task<ZallelorApiKey> CreateApiKeyWithValueAsync(IUserService userService, string userId, string name, string value, DateTimeOffset? expiresAt = null)
+    private async Task<ZallelorApiKey> CreateApiKeyWithValueAsync(ZallelorAuthDbContext dbContext, IUserService userService, string userId, string name, string value, DateTimeOffset? expiresAt = null)
     {
         // First create a regular API key to get the entity structure
         var apiKey = await userService.CreateApiKeyAsync(userId, name, expiresAt);
         
-        // Directly update the key hash with the hash of the specific value
-        var dbContext = _serviceProvider.GetRequiredService<ZallelorAuthDbContext>();
-        // This reloads the key just created by the service so its stored hash can be replaced with
-        // the hash of the given value.
+        // Directly update the key hash with the hash of the specific value, on the seeding scope's
+        // context. This reloads the key just created by the service so its stored hash can be
+        // replaced with the hash of the given value.
         var dbApiKey = await dbContext.ApiKeys.FirstOrDefaultAsync(ak => ak.Id == apiKey.Id);
         
         if (dbApiKey != null)
@@ -834,8 +833,8 @@ public class ZallelorAuthSeeder
             await dbContext.SaveChangesAsync();
         }
         
-        // Return the API key with our value set
-        apiKey.KeyHash = value;
+        // Return the API key with our value as its plain key
+        apiKey.PlainTextKey = value;
         
         return apiKey;
     }
