@@ -500,6 +500,8 @@ public static class AuthServiceExtensions
                 options.ClientSecret = authOptions.OpenIDOptions?.ClientSecret;
                 options.ResponseType = authOptions.OpenIDOptions?.ResponseType ?? "code";
                 options.SaveTokens = true;
+                // The principal the provider returns is signed in to Identity's application cookie.
+                options.SignInScheme = IdentityConstants.ApplicationScheme;
                 options.GetClaimsFromUserInfoEndpoint = authOptions.OpenIDOptions?.GetClaimsFromUserInfoEndpoint ?? true;
                 // The framework's default scopes are cleared first so that the configured list
                 // replaces them instead of adding to them; an empty configured list leaves no

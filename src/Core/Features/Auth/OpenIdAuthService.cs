@@ -166,7 +166,8 @@ public class OpenIdAuthService<TContext, TUser, TRole, TPermission, TApiKey> : I
     {
         // Extract user information from claims
         string? email = principal.FindFirstValue(ClaimTypes.Email);
-        string? name = principal.FindFirstValue(ClaimTypes.Name);
+        // The OpenID handler keeps an ID token's "name" under its own type.
+        string? name = principal.FindFirstValue(ClaimTypes.Name) ?? principal.FindFirstValue("name");
         string? givenName = principal.FindFirstValue(ClaimTypes.GivenName);
         string? surname = principal.FindFirstValue(ClaimTypes.Surname);
         string? sub = principal.FindFirstValue("sub") ?? principal.FindFirstValue(ClaimTypes.NameIdentifier);
