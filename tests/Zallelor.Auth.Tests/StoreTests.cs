@@ -63,7 +63,7 @@ public class StoreTests
 
         Assert.Equal("Microsoft.EntityFrameworkCore.SqlServer", context.Database.ProviderName);
         var strategy = Assert.IsType<SqlServerRetryingExecutionStrategy>(context.Database.CreateExecutionStrategy());
-        Assert.Equal(4, typeof(ExecutionStrategy).GetProperty("MaxRetryCount", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public)!.GetValue(strategy));
+        Assert.Equal(4, strategy.MaxRetryCount);
         var script = context.GetService<IMigrator>().GenerateScript();
         Assert.Contains("CREATE TABLE [ZallelorUsers]", script);
         Assert.Contains("[Id] int NOT NULL IDENTITY", script);
