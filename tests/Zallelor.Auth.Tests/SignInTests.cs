@@ -44,6 +44,23 @@ public class SignInTests
         }
     }
 
+    [Fact]
+    public async Task Register_and_create_user_answer_201_when_a_role_does_not_exist()
+    {
+        // example/seed.yaml has no "User" role, the default role of register.
+        using var factory = new ExampleFactory(new() { ["Seed:Source"] = "Yaml" });
+        var client = factory.CreateClient();
+        var register = await client.PostAsJsonAsync("/api/auth/register", new { username = "bob", email = "bob@example.com", password = "Bob12345!" });
+        Assert.Equal(HttpStatusCode.Created, register.StatusCode);
+        await factory.LoginAsync(client, "bob", "Bob12345!");
+
+        var admin = await factory.CreateClientForAsync();
+        var created = await admin.PostAsJsonAsync("/api/auth/users", new { username = "ann", email = "ann@example.com", password = "Pass1234!", roles = new[] { "Nope", "Editor" } });
+        Assert.Equal(HttpStatusCode.Created, created.StatusCode);
+        var id = (await created.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("id").GetString();
+        Assert.Contains("Editor", await admin.GetStringAsync($"/api/auth/users/{id}/roles"));
+    }
+
     [Theory]
     [InlineData(false, false)]
     [InlineData(true, false)]

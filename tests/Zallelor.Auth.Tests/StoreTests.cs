@@ -9,6 +9,7 @@ using Microsoft.EntityFrameworkCore.Migrations;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Storage;
 using Microsoft.Extensions.DependencyInjection;
+using Npgsql;
 using Zallelor.Auth.Data;
 using Zallelor.Auth.Data.Context;
 using Zallelor.Auth.Data.Extensions;
@@ -48,6 +49,27 @@ public class StoreTests
     }
 
     [Fact]
+    public async Task Seeding_fills_the_database_on_the_retry_after_a_transient_error()
+    {
+        using var factory = new ExampleFactory(new()
+        {
+            ["Database:DbType"] = "PostgreSQL",
+            ["Database:ConnectionString"] = $"Host=127.0.0.1;Port=5432;Username=postgres;Password=postgres;Database=zallelor_{Guid.NewGuid():N}",
+        });
+        var host = factory.WithWebHostBuilder(b => b.ConfigureTestServices(services =>
+            services.ConfigureDbContext<ZallelorAuthDbContext>(o => o.AddInterceptors(new TransientOnceInterceptor()))));
+        try
+        {
+            await factory.LoginAsync(host.CreateClient());
+        }
+        finally
+        {
+            using var scope = host.Services.CreateScope();
+            await scope.ServiceProvider.GetRequiredService<ZallelorAuthDbContext>().Database.EnsureDeletedAsync();
+        }
+    }
+
+    [Fact]
     public void SqlServer_registration_has_its_retry_settings_and_a_migration_script_that_creates_the_tables()
     {
         var services = new ServiceCollection();
@@ -68,6 +90,23 @@ public class StoreTests
         Assert.Contains("CREATE TABLE [ZallelorUsers]", script);
         Assert.Contains("[Id] int NOT NULL IDENTITY", script);
         Assert.Contains("CREATE UNIQUE INDEX [UserNameIndex] ON [ZallelorUsers] ([NormalizedUserName]);", script);
+    }
+
+    /// <summary>
+    /// Fails the first insert of a role with an error the retrying execution strategy treats as transient.
+    /// </summary>
+    private sealed class TransientOnceInterceptor : DbCommandInterceptor
+    {
+        private int _failed;
+
+        public override ValueTask<InterceptionResult<DbDataReader>> ReaderExecutingAsync(DbCommand command, CommandEventData eventData, InterceptionResult<DbDataReader> result, CancellationToken cancellationToken = default)
+        {
+            if (command.CommandText.Contains("INSERT INTO \"ZallelorRoles\"") && Interlocked.Exchange(ref _failed, 1) == 0)
+            {
+                throw new NpgsqlException("Injected transient error", new TimeoutException());
+            }
+            return ValueTask.FromResult(result);
+        }
     }
 
     /// <summary>

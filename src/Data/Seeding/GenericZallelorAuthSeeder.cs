@@ -44,9 +44,11 @@ public class GenericZallelorAuthSeeder<TUser, TRole, TContext>
                 // The transaction is rolled back on any exception, which is then rethrown. The
                 // outer catch decides whether it is logged only or surfaced. With ThrowOnError
                 // false, the failed run is swallowed after the rollback.
-                // A retrying execution strategy runs the transaction as one retriable unit.
+                // A retrying execution strategy runs the transaction as one retriable unit;
+                // each attempt starts from a clean change tracker.
                 await context.Database.CreateExecutionStrategy().ExecuteAsync(async () =>
                 {
+                    context.ChangeTracker.Clear();
                     await using var transaction = await context.Database.BeginTransactionAsync();
                     try
                     {

@@ -62,9 +62,11 @@ public class ZallelorAuthSeeder
             if (_options.UseTransaction)
             {
                 // Use transaction for data integrity
-                // A retrying execution strategy runs the transaction as one retriable unit.
+                // A retrying execution strategy runs the transaction as one retriable unit;
+                // each attempt starts from a clean change tracker.
                 await dbContext.Database.CreateExecutionStrategy().ExecuteAsync(async () =>
                 {
+                    dbContext.ChangeTracker.Clear();
                     await using var transaction = await dbContext.Database.BeginTransactionAsync();
                     try
                     {

@@ -204,7 +204,14 @@ public static class AuthEndpoints
                 {
                     // The role is added after the user already exists, and the result is not
                     // checked, so a missing role still returns 201 for a user without that role.
-                    await userManager.AddToRoleAsync(user, options.DefaultUserRole);
+                    try
+                    {
+                        await userManager.AddToRoleAsync(user, options.DefaultUserRole);
+                    }
+                    catch (InvalidOperationException)
+                    {
+                        // Role might not exist, ignore
+                    }
                 }
 
                 // The Location path is built from routePrefix and the new Id; this endpoint does

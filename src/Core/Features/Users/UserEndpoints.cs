@@ -127,7 +127,14 @@ public static class UserEndpoints
             {
                 foreach (var role in request.Roles)
                 {
-                    await userManager.AddToRoleAsync(user, role);
+                    try
+                    {
+                        await userManager.AddToRoleAsync(user, role);
+                    }
+                    catch (InvalidOperationException)
+                    {
+                        // Role might not exist, ignore
+                    }
                 }
             }
 
