@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Authentication.OpenIdConnect;
 using Zallelor.Auth.Core.Entities;
 using Zallelor.Auth.Core.Extensions;
 using Zallelor.Auth.Data;
@@ -12,6 +13,11 @@ builder.Services.AddZallelorAuthDbContext(
     auth => builder.Configuration.GetSection("Authentication").Bind(auth));
 builder.Services.AddZallelorAuth(builder.Configuration);
 builder.Services.AddZallelorAuthorization();
+// In Development the OpenID provider may be reached over plain http (such as stubs/OpenIdProvider).
+if (builder.Environment.IsDevelopment())
+{
+    builder.Services.Configure<OpenIdConnectOptions>(OpenIdConnectDefaults.AuthenticationScheme, o => o.RequireHttpsMetadata = false);
+}
 
 var app = builder.Build();
 
@@ -36,6 +42,13 @@ app.MapZallelorDefaultEndpoints(o => builder.Configuration.GetSection("Endpoints
 app.MapGet("/api-key-info", (HttpContext context) => context.Items["ApiKey"] is ZallelorApiKey apiKey
     ? Results.Ok(new { apiKey.Name, AuthMethod = context.Items["AuthMethod"] })
     : Results.Unauthorized());
+
+// With Authentication:EnableOpenID, GET /openid-login signs in at the OpenID provider and comes back
+// to /api/auth/me.
+if (builder.Configuration.GetValue<bool>("Authentication:EnableOpenID"))
+{
+    app.MapGet("/openid-login", () => Results.Challenge(new() { RedirectUri = "/api/auth/me" }, [OpenIdConnectDefaults.AuthenticationScheme]));
+}
 
 app.Run();
 

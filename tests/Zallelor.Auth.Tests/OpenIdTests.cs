@@ -1,21 +1,20 @@
 using System.Net;
-using System.Security.Claims;
-using System.Text;
+using System.Net.Http.Json;
+using System.Text.Json;
 using Microsoft.AspNetCore.Authentication.OpenIdConnect;
-using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Identity;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
-using Microsoft.IdentityModel.Tokens;
 using Zallelor.Auth.Core.Entities;
-using Zallelor.Auth.Core.Features.Auth;
-using Zallelor.Auth.Data.Context;
+using Zallelor.Auth.Stubs;
 
 namespace Zallelor.Auth.Tests;
 
 /// <summary>
-/// No OpenID provider runs here: the ID token is made by the test and read through the token
-/// handler and validation settings of the OpenID options the library registers.
+/// The OpenID provider is the stand-in of stubs/OpenIdProvider, run in-process.
 /// </summary>
 public class OpenIdTests
 {
@@ -39,26 +38,56 @@ public class OpenIdTests
     }
 
     [Fact]
-    public async Task OpenId_service_provisions_then_finds_the_user_and_refuses_a_disabled_one()
+    public async Task OpenId_sign_in_provisions_then_finds_the_local_user_and_refuses_a_disabled_one()
     {
-        using var factory = Factory(jwt: true);
-        var principal = await HandlerPrincipalAsync(factory, "provider-user-42");
+        await using var provider = OpenIdProvider.Create(
+            [$"--ClientId={ClientId}", "--ClientSecret=secret", "--User:Sub=provider-user-42", "--User:Email=lee@example.com", "--User:Name=Lee Park", "--User:GivenName=Lee"],
+            b => b.WebHost.UseTestServer());
+        await provider.StartAsync();
+        using var factory = new ExampleFactory(new()
+        {
+            ["Authentication:EnableJWT"] = "false",
+            ["Authentication:EnableOpenID"] = "true",
+            ["OpenID:Authority"] = "http://provider.test",
+            ["OpenID:ClientId"] = ClientId,
+            ["OpenID:ClientSecret"] = "secret",
+        });
+        var host = factory.WithWebHostBuilder(b => b.ConfigureTestServices(services =>
+        {
+            services.Configure<OpenIdConnectOptions>(OpenIdConnectDefaults.AuthenticationScheme, o => o.BackchannelHttpHandler = provider.GetTestServer().CreateHandler());
+            // The cookie's security stamp is checked on every request.
+            services.Configure<SecurityStampValidatorOptions>(o => o.ValidationInterval = TimeSpan.Zero);
+        }));
 
-        var first = await AuthenticateAsync(factory, principal);
-        Assert.True(first.Succeeded, first.ErrorMessage);
-        Assert.Equal("lee@example.com", first.User!.Email);
-        var second = await AuthenticateAsync(factory, principal);
-        Assert.Equal(first.User.Id, second.User!.Id);
+        var first = await SignInAsync(host, provider);
+        Assert.Equal(HttpStatusCode.OK, first.StatusCode);
+        var me = await first.Content.ReadFromJsonAsync<JsonElement>();
+        Assert.Equal("lee@example.com", me.GetProperty("username").GetString());
+        Assert.Equal(["User"], me.GetProperty("roles").EnumerateArray().Select(r => r.GetString()));
+        Assert.Contains("Content:View", me.GetProperty("permissions").ToString());
+        var second = await (await SignInAsync(host, provider)).Content.ReadFromJsonAsync<JsonElement>();
+        Assert.Equal(me.GetProperty("id").GetString(), second.GetProperty("id").GetString());
 
-        using (var scope = factory.Services.CreateScope())
+        using (var scope = host.Services.CreateScope())
         {
             var users = scope.ServiceProvider.GetRequiredService<UserManager<ZallelorUser>>();
             var user = await users.FindByLoginAsync("OpenID", "provider-user-42");
-            Assert.Equal(first.User.Id, user!.Id);
+            Assert.Equal(me.GetProperty("id").GetString(), user!.Id);
             user.IsActive = false;
             await users.UpdateAsync(user);
         }
-        Assert.False((await AuthenticateAsync(factory, principal)).Succeeded);
+        Assert.NotEqual(HttpStatusCode.OK, (await SignInAsync(host, provider)).StatusCode);
+    }
+
+    /// <summary>
+    /// The browser's part: challenge, the provider's authorize, the callback, then /me with the cookie.
+    /// </summary>
+    private static async Task<HttpResponseMessage> SignInAsync(WebApplicationFactory<Program> host, WebApplication provider)
+    {
+        var client = host.CreateClient(new() { BaseAddress = new Uri("https://localhost"), AllowAutoRedirect = false });
+        var authorize = await provider.GetTestClient().GetAsync((await client.GetAsync("/openid-login")).Headers.Location);
+        await client.GetAsync(authorize.Headers.Location);
+        return await client.GetAsync("/api/auth/me");
     }
 
     private static ExampleFactory Factory(bool jwt) => new(new()
@@ -70,32 +99,4 @@ public class OpenIdTests
         ["OpenID:ClientSecret"] = "secret",
         ["OpenID:Scopes:0"] = "offline_access",
     });
-
-    private static async Task<ClaimsPrincipal> HandlerPrincipalAsync(ExampleFactory factory, string sub)
-    {
-        var options = factory.Services.GetRequiredService<IOptionsMonitor<OpenIdConnectOptions>>().Get(OpenIdConnectDefaults.AuthenticationScheme);
-        var key = new SymmetricSecurityKey(Encoding.UTF8.GetBytes("test-provider-signing-key-0123456789abcdef"));
-        var idToken = new Microsoft.IdentityModel.JsonWebTokens.JsonWebTokenHandler().CreateToken(new SecurityTokenDescriptor
-        {
-            Issuer = Authority,
-            Audience = ClientId,
-            Claims = new Dictionary<string, object> { ["sub"] = sub, ["email"] = "lee@example.com", ["name"] = "Lee Park", ["given_name"] = "Lee" },
-            SigningCredentials = new SigningCredentials(key, SecurityAlgorithms.HmacSha256),
-        });
-        var parameters = options.TokenValidationParameters.Clone();
-        parameters.ValidIssuer = Authority;
-        parameters.ValidAudience = ClientId;
-        parameters.IssuerSigningKey = key;
-        var result = await options.TokenHandler.ValidateTokenAsync(idToken, parameters);
-        Assert.True(result.IsValid, result.Exception?.Message);
-        return new ClaimsPrincipal(result.ClaimsIdentity);
-    }
-
-    private static async Task<AuthResult> AuthenticateAsync(ExampleFactory factory, ClaimsPrincipal principal)
-    {
-        using var scope = factory.Services.CreateScope();
-        scope.ServiceProvider.GetRequiredService<IHttpContextAccessor>().HttpContext = new DefaultHttpContext { User = principal, RequestServices = scope.ServiceProvider };
-        var service = scope.ServiceProvider.GetRequiredService<OpenIdAuthService<ZallelorAuthDbContext, ZallelorUser, ZallelorRole, ZallelorPermission, ZallelorApiKey>>();
-        return await service.AuthenticateAsync(string.Empty, string.Empty);
-    }
 }

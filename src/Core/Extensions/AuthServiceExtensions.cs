@@ -512,6 +512,24 @@ public static class AuthServiceExtensions
                 {
                     options.Scope.Add(scope);
                 }
+                // OpenIdAuthService finds, links or provisions the local user of the provider's
+                // principal and refuses a disabled one. The cookie then holds the local user's
+                // principal, built by SignInManager as in the cookie setting, plus the service's claims.
+                options.Events.OnTokenValidated = async context =>
+                {
+                    var openIdAuthService = context.HttpContext.RequestServices.GetRequiredService<OpenIdAuthService<TContext, TUser, TRole, TPermission, TApiKey>>();
+                    context.HttpContext.User = context.Principal!;
+                    var result = await openIdAuthService.AuthenticateAsync(string.Empty, string.Empty);
+                    if (!result.Succeeded)
+                    {
+                        context.Fail(result.ErrorMessage ?? "OpenID sign-in failed");
+                        return;
+                    }
+                    var signInManager = context.HttpContext.RequestServices.GetRequiredService<SignInManager<TUser>>();
+                    var principal = await signInManager.CreateUserPrincipalAsync((await signInManager.UserManager.FindByIdAsync(result.User!.Id))!);
+                    principal.Identities.First().AddClaims((await openIdAuthService.CreateClaimsPrincipalAsync(result.User)).Claims);
+                    context.Principal = principal;
+                };
             });
 
             services.AddScoped<OpenIdAuthService<TContext, TUser, TRole, TPermission, TApiKey>>();

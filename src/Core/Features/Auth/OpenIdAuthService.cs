@@ -165,8 +165,8 @@ public class OpenIdAuthService<TContext, TUser, TRole, TPermission, TApiKey> : I
     private async Task<TUser?> ProvisionUserFromClaimsAsync(ClaimsPrincipal principal)
     {
         // Extract user information from claims
-        string? email = principal.FindFirstValue(ClaimTypes.Email);
-        // The OpenID handler keeps an ID token's "name" under its own type.
+        // The OpenID handler keeps an ID token's "name", and the userinfo "email", under their own types.
+        string? email = principal.FindFirstValue(ClaimTypes.Email) ?? principal.FindFirstValue("email");
         string? name = principal.FindFirstValue(ClaimTypes.Name) ?? principal.FindFirstValue("name");
         string? givenName = principal.FindFirstValue(ClaimTypes.GivenName);
         string? surname = principal.FindFirstValue(ClaimTypes.Surname);
