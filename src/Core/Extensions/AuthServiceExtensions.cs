@@ -512,9 +512,10 @@ public static class AuthServiceExtensions
                 {
                     options.Scope.Add(scope);
                 }
-                // OpenIdAuthService finds, links or provisions the local user of the provider's
-                // principal and refuses a disabled one. The cookie then holds the local user's
-                // principal, built by SignInManager as in the cookie setting, plus the service's claims.
+                // OpenIdAuthService, which reads the request's principal, finds, links or provisions
+                // the local user of the provider's principal and refuses a disabled one. The cookie then
+                // holds the local user's principal, built by SignInManager as in the cookie setting,
+                // plus the service's claims.
                 options.Events.OnTokenValidated = async context =>
                 {
                     var openIdAuthService = context.HttpContext.RequestServices.GetRequiredService<OpenIdAuthService<TContext, TUser, TRole, TPermission, TApiKey>>();
