@@ -21,10 +21,29 @@ namespace Zallelor.Auth.Tests;
 /// </summary>
 public class StoreTests
 {
+    private const string PostgreSqlServer = "Host=127.0.0.1;Port=5432;Username=postgres;Password=postgres";
+
     [Theory]
-    [InlineData("PostgreSQL", "Host=127.0.0.1;Port=5432;Username=postgres;Password=postgres")]
+    [InlineData("PostgreSQL", PostgreSqlServer)]
     [InlineData("MySQL", "Server=127.0.0.1;Port=3306;User=zal;Password=zal")]
-    public async Task Example_migrates_seeds_logs_in_and_refreshes_on_a_server_store(string dbType, string server)
+    public Task Example_migrates_seeds_logs_in_and_refreshes_on_a_server_store(string dbType, string server) =>
+        OnNewDatabaseAsync(dbType, server, new MariaDbLockInterceptor(), async (factory, client) =>
+        {
+            var login = await factory.LoginAsync(client);
+            var refresh = await client.PostAsJsonAsync("/api/auth/refresh-token", new { refreshToken = login.GetProperty("refreshToken").GetString() });
+            refresh.EnsureSuccessStatusCode();
+            Assert.False(string.IsNullOrEmpty((await refresh.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("token").GetString()));
+        });
+
+    [Fact]
+    public Task Seeding_fills_the_database_on_the_retry_after_a_transient_error() =>
+        OnNewDatabaseAsync("PostgreSQL", PostgreSqlServer, new TransientOnceInterceptor(), (factory, client) => factory.LoginAsync(client));
+
+    /// <summary>
+    /// Runs the example on a new database of a server store, with a command interceptor, then drops
+    /// that database.
+    /// </summary>
+    private static async Task OnNewDatabaseAsync(string dbType, string server, IInterceptor interceptor, Func<ExampleFactory, HttpClient, Task> test)
     {
         using var factory = new ExampleFactory(new()
         {
@@ -32,35 +51,10 @@ public class StoreTests
             ["Database:ConnectionString"] = $"{server};Database=zallelor_{Guid.NewGuid():N}",
         });
         var host = factory.WithWebHostBuilder(b => b.ConfigureTestServices(services =>
-            services.ConfigureDbContext<ZallelorAuthDbContext>(o => o.AddInterceptors(new MariaDbLockInterceptor()))));
+            services.ConfigureDbContext<ZallelorAuthDbContext>(o => o.AddInterceptors(interceptor))));
         try
         {
-            var client = host.CreateClient();
-            var login = await factory.LoginAsync(client);
-            var refresh = await client.PostAsJsonAsync("/api/auth/refresh-token", new { refreshToken = login.GetProperty("refreshToken").GetString() });
-            refresh.EnsureSuccessStatusCode();
-            Assert.False(string.IsNullOrEmpty((await refresh.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("token").GetString()));
-        }
-        finally
-        {
-            using var scope = host.Services.CreateScope();
-            await scope.ServiceProvider.GetRequiredService<ZallelorAuthDbContext>().Database.EnsureDeletedAsync();
-        }
-    }
-
-    [Fact]
-    public async Task Seeding_fills_the_database_on_the_retry_after_a_transient_error()
-    {
-        using var factory = new ExampleFactory(new()
-        {
-            ["Database:DbType"] = "PostgreSQL",
-            ["Database:ConnectionString"] = $"Host=127.0.0.1;Port=5432;Username=postgres;Password=postgres;Database=zallelor_{Guid.NewGuid():N}",
-        });
-        var host = factory.WithWebHostBuilder(b => b.ConfigureTestServices(services =>
-            services.ConfigureDbContext<ZallelorAuthDbContext>(o => o.AddInterceptors(new TransientOnceInterceptor()))));
-        try
-        {
-            await factory.LoginAsync(host.CreateClient());
+            await test(factory, host.CreateClient());
         }
         finally
         {
