@@ -45,6 +45,12 @@ public class ApiKeyAndImpersonationTests
         Assert.Equal(HttpStatusCode.OK, await SendKeyAsync(anonymous, mine.GetProperty("key").GetString()!));
         Assert.Equal(HttpStatusCode.OK, await SendKeyAsync(anonymous, bobs.GetProperty("key").GetString()!));
         Assert.Equal(HttpStatusCode.Unauthorized, await SendKeyAsync(anonymous, "not-a-key"));
+        // A key with an owner signs that user in for routes that require authorization.
+        var meRequest = new HttpRequestMessage(HttpMethod.Get, "/api/auth/me");
+        meRequest.Headers.Add("X-Key", bobs.GetProperty("key").GetString());
+        var me = await anonymous.SendAsync(meRequest);
+        Assert.Equal(HttpStatusCode.OK, me.StatusCode);
+        Assert.Equal("bob", (await me.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("username").GetString());
 
         using var scope = factory.Services.CreateScope();
         var keyService = scope.ServiceProvider.GetRequiredService<ApiKeyAuthService<ZallelorAuthDbContext, ZallelorUser, ZallelorRole, ZallelorPermission, ZallelorApiKey>>();
@@ -95,6 +101,13 @@ public class ApiKeyAndImpersonationTests
         var status = await client.GetFromJsonAsync<JsonElement>("/api/auth/impersonation/status");
         Assert.Equal("admin", status.GetProperty("originalUser").GetProperty("userName").GetString());
         Assert.Equal("bob", status.GetProperty("impersonatedUser").GetProperty("userName").GetString());
+
+        // Another user signed in with the same impersonation cookie does not end it.
+        var bobToken = client.DefaultRequestHeaders.Authorization;
+        await RegisterAsync(client, "carol");
+        client.DefaultRequestHeaders.Authorization = new("Bearer", (await factory.LoginAsync(client, "carol", "Pass1234!")).GetProperty("token").GetString());
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsync("/api/auth/impersonation/end", null)).StatusCode);
+        client.DefaultRequestHeaders.Authorization = bobToken;
 
         var end = await client.PostAsync("/api/auth/impersonation/end", null);
         Assert.Equal(HttpStatusCode.OK, end.StatusCode);

@@ -39,6 +39,15 @@ public class ManagementTests
 
         Assert.Equal(HttpStatusCode.OK, (await admin.DeleteAsync($"/api/auth/users/{ids[1]}")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await admin.GetAsync($"/api/auth/users/{ids[1]}")).StatusCode);
+
+        // Users:Create alone creates users but gives them no roles.
+        using (var scope = factory.Services.CreateScope())
+        {
+            await scope.ServiceProvider.GetRequiredService<IUserService>().AddPermissionByNameAsync(ids[0], "Users:Create");
+        }
+        var creator = await factory.CreateClientForAsync("ann", "Pass1234!");
+        Assert.Equal(HttpStatusCode.Forbidden, (await creator.PostAsJsonAsync("/api/auth/users", new { username = "eve", email = "eve@example.com", password = "Pass1234!", roles = new[] { "Admin" } })).StatusCode);
+        Assert.Equal(HttpStatusCode.Created, (await creator.PostAsJsonAsync("/api/auth/users", new { username = "eve", email = "eve@example.com", password = "Pass1234!" })).StatusCode);
     }
 
     [Fact]

@@ -1,6 +1,8 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using Microsoft.Extensions.DependencyInjection;
+using Zallelor.Auth.Core.Features.Auth.Interfaces;
 
 namespace Zallelor.Auth.Tests;
 
@@ -36,11 +38,21 @@ public class SignInTests
         Assert.Contains("User", me.GetProperty("roles").EnumerateArray().Select(r => r.GetString()));
 
         Assert.Equal(HttpStatusCode.OK, (await client.PostAsync("/api/auth/logout", null)).StatusCode);
+
+        // Five wrong passwords lock the account: the right one is then refused too.
+        for (var i = 0; i < 5; i++)
+        {
+            await client.PostAsJsonAsync("/api/auth/login", new { username = "bob", password = "wrong" });
+        }
+        Assert.Equal(HttpStatusCode.Unauthorized, (await client.PostAsJsonAsync("/api/auth/login", new { username = "bob", password = "Bob12345!" })).StatusCode);
         if (cookie && !jwt)
         {
             // Logout ends the cookie session.
             client.DefaultRequestHeaders.Authorization = null;
             Assert.NotEqual(HttpStatusCode.OK, (await client.GetAsync("/api/auth/me")).StatusCode);
+            // The cookie service refuses the locked account as well.
+            using var scope = factory.Services.CreateScope();
+            Assert.False((await scope.ServiceProvider.GetRequiredService<IAuthService>().AuthenticateAsync("bob", "Bob12345!")).Succeeded);
         }
     }
 

@@ -299,15 +299,13 @@ public static class AuthServiceExtensions
         // here does not change whether the impersonation service was added above.
         configureAuth(authOptions);
 
-        // Unlike the other overloads, EnableImpersonation is not copied into the registered
-        // AuthOptions here, so IOptions<AuthOptions> reports false even when impersonation was
-        // registered.
         services.Configure<AuthOptions>(options =>
         {
             options.EnableJWT = authOptions.EnableJWT;
             options.EnableCookie = authOptions.EnableCookie;
             options.EnableOpenID = authOptions.EnableOpenID;
             options.EnableApiKey = authOptions.EnableApiKey;
+            options.EnableImpersonation = authOptions.EnableImpersonation;
 
             options.JwtOptions = authOptions.JwtOptions;
             options.CookieOptions = authOptions.CookieOptions;
@@ -365,14 +363,13 @@ public static class AuthServiceExtensions
         // but not the impersonation registration already made above.
         configureAuth(authOptions);
 
-        // EnableImpersonation is not copied into the registered AuthOptions in this overload
-        // either.
         services.Configure<AuthOptions>(options =>
         {
             options.EnableJWT = authOptions.EnableJWT;
             options.EnableCookie = authOptions.EnableCookie;
             options.EnableOpenID = authOptions.EnableOpenID;
             options.EnableApiKey = authOptions.EnableApiKey;
+            options.EnableImpersonation = authOptions.EnableImpersonation;
 
             options.JwtOptions = authOptions.JwtOptions;
             options.CookieOptions = authOptions.CookieOptions;
@@ -546,6 +543,8 @@ public static class AuthServiceExtensions
 
             services.AddScoped<ApiKeyAuthService<TContext, TUser, TRole, TPermission, TApiKey>>();
             services.TryAddScoped<IAuthService>(sp => sp.GetRequiredService<ApiKeyAuthService<TContext, TUser, TRole, TPermission, TApiKey>>());
+            // UseZallelorAuth's API-key step reaches the service under this key.
+            services.AddKeyedScoped<IAuthService>("ApiKey", (sp, _) => sp.GetRequiredService<ApiKeyAuthService<TContext, TUser, TRole, TPermission, TApiKey>>());
         }
 
         // For the Action overloads this registers the generic service in addition to the
@@ -598,10 +597,9 @@ public static class AuthServiceExtensions
         // Authentication must come before authorization so that the user is known when policies
         // are evaluated.
         app.UseAuthentication();
-        app.UseAuthorization();
-        // The API-key step runs after UseAuthentication and UseAuthorization, so a key it accepts
-        // is only stored in HttpContext.Items; it never sets context.User and cannot satisfy an
-        // authorization check that already ran in this pipeline.
+        // The API-key step runs between UseAuthentication and UseAuthorization: a key it accepts
+        // is stored in HttpContext.Items, and a key with an owner makes that user context.User
+        // for the authorization checks that follow.
         if (configuration.GetValue<bool>("Authentication:EnableApiKey"))
         {
             // The header name is read straight from configuration here, independently of the
@@ -625,6 +623,12 @@ public static class AuthServiceExtensions
                         {
                             context.Items["ApiKey"] = apiKey;
                             context.Items["AuthMethod"] = "API Key";
+                            // ApiKeyAuthService puts the owner's principal on the request, unless
+                            // the key has no owner or the owner is disabled.
+                            if (apiKey.UserId != null)
+                            {
+                                await context.RequestServices.GetRequiredKeyedService<IAuthService>("ApiKey").AuthenticateAsync(extractedApiKey!, string.Empty);
+                            }
                         }
                     }
                 }
@@ -632,6 +636,7 @@ public static class AuthServiceExtensions
                 await next();
             });
         }
+        app.UseAuthorization();
         if (configuration.GetValue<bool>("Authentication:EnableImpersonation"))
         {
             using (var scope = app.ApplicationServices.CreateScope())

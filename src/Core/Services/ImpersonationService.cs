@@ -99,10 +99,10 @@ public class ImpersonationService<TContext, TUser, TRole, TPermission, TApiKey>
     }
     
     /// <summary>
-    /// Every failure path deletes the cookie, so an unreadable or orphaned cookie cannot keep
-    /// IsImpersonating true on later requests. On success the cookie is removed only after the
-    /// token is built. If token generation throws, the cookie survives and the call can be
-    /// repeated.
+    /// Every failure path but a caller who is neither user deletes the cookie, so an
+    /// unreadable or orphaned cookie cannot keep IsImpersonating true on later requests. On
+    /// success the cookie is removed only after the token is built. If token generation throws,
+    /// the cookie survives and the call can be repeated.
     /// </summary>
     public async Task<(bool Success, string Token)> EndImpersonationAsync()
     {
@@ -132,6 +132,12 @@ public class ImpersonationService<TContext, TUser, TRole, TPermission, TApiKey>
             httpContext.Response.Cookies.Delete(ImpersonationCookieName);
             return (false, null);
         }
+        
+        // Only the impersonated user's session, or the caller's own, ends it and gets the caller's
+        // token back.
+        var callerId = httpContext.User?.FindFirstValue(ClaimTypes.NameIdentifier);
+        if (callerId != impersonationInfo.ImpersonatedUserId && callerId != impersonationInfo.OriginalUserId)
+            return (false, null);
         
         var adminUser = await _userManager.FindByIdAsync(impersonationInfo.OriginalUserId);
         if (adminUser == null)

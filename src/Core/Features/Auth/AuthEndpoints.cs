@@ -44,8 +44,9 @@ public static class AuthEndpoints
                 var user = await userManager.FindByNameAsync(request.Username)
                            ?? await userManager.FindByEmailAsync(request.Username);
 
-                // if user is not found or password is incorrect return unauthorized
-                if (user == null || !await userManager.CheckPasswordAsync(user, request.Password))
+                // if user is not found, is locked out or password is incorrect return unauthorized;
+                // each wrong password counts towards Identity's lockout
+                if (user == null || !(await signInManager.CheckPasswordSignInAsync(user, request.Password, lockoutOnFailure: true)).Succeeded)
                 {
                     // A missing user and a wrong password give the same 401, so the response does
                     // not show which usernames exist.

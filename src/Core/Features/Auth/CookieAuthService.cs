@@ -64,8 +64,9 @@ public class CookieAuthService<TContext, TUser, TRole, TPermission, TApiKey>
             };
         }
 
-        // Check password
-        var passwordValid = await _userManager.CheckPasswordAsync(user, password);
+        // Check password; a locked-out account is refused and each wrong password counts
+        // towards Identity's lockout
+        var passwordValid = (await _signInManager.CheckPasswordSignInAsync(user, password, lockoutOnFailure: true)).Succeeded;
         if (!passwordValid)
         {
             return new AuthResult

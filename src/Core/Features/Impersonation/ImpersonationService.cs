@@ -130,6 +130,14 @@ public class ImpersonationService<TContext, TUser, TRole, TPermission, TApiKey> 
             return (false, null);
         }
 
+        // Only the impersonated user's session, or the administrator's own, ends it and gets the
+        // administrator's token.
+        var callerId = httpContext.User.FindFirstValue(ClaimTypes.NameIdentifier);
+        if (callerId != impersonationInfo.ImpersonatedUserId && callerId != impersonationInfo.OriginalUserId)
+        {
+            return (false, null);
+        }
+
         // Get the admin user
         var adminUser = await _userManager.FindByIdAsync(impersonationInfo.OriginalUserId);
         if (adminUser == null)

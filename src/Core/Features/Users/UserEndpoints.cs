@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Routing;
+using System.Security.Claims;
 using Zallelor.Auth.Core.Endpoints;
 using Zallelor.Auth.Core.Entities;
 using Zallelor.Auth.Core.Models;
@@ -84,8 +85,16 @@ public static class UserEndpoints
         group.MapPost("/", async (
             [FromBody] CreateUserRequest request,
             [FromServices] UserManager<TUser> userManager,
-            [FromServices] IUserService userService) =>
+            [FromServices] IUserService userService,
+            ClaimsPrincipal caller) =>
         {
+            // Giving roles takes what the role endpoint asks for (Admin or Users:Edit), so the
+            // create permission alone cannot hand out roles such as Admin.
+            if (request.Roles is { Count: > 0 } && !caller.IsInRole("Admin") && !caller.HasClaim("permission", "Users:Edit"))
+            {
+                return Results.Forbid();
+            }
+
             // Username and email are checked separately so that a clash on either one stops the
             // request before any account is created; if the username matches, the email lookup
             // never runs.
