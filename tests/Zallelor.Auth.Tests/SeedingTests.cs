@@ -86,6 +86,7 @@ public class SeedingTests
                 roles: [Admin]
                 customProperties:
                   department: Sales
+                  hiredAt: 2020-05-01T00:00:00Z
             """);
 
         var builder = WebApplication.CreateBuilder();
@@ -122,12 +123,14 @@ public class SeedingTests
         {
             var kim = await scope.ServiceProvider.GetRequiredService<UserManager<StaffUser>>().FindByNameAsync("kim");
             Assert.Equal("Sales", kim!.Department);
+            Assert.Equal(new DateTimeOffset(2020, 5, 1, 0, 0, 0, TimeSpan.Zero), kim.HiredAt);
         }
     }
 
     public class StaffUser : ZallelorUser
     {
         public string? Department { get; set; }
+        public DateTimeOffset? HiredAt { get; set; }
     }
 
     public class StaffDbContext(DbContextOptions<StaffDbContext> options) : ZallelorAuthDbContext(options)

@@ -27,7 +27,7 @@ public static class CustomYamlLoader
             .Build();
 
         // Deserialize the YAML into a dictionary to avoid type conflicts
-        var yamlObject = deserializer.Deserialize<Dictionary<string, object>>(yamlContent);
+        var yamlObject = deserializer.Deserialize<Dictionary<string, object>>(yamlContent) ?? new Dictionary<string, object>();
         
         var options = new ZallelorAuthSeederOptions
         {
@@ -73,19 +73,18 @@ public static class CustomYamlLoader
                     
                     if (userDict.TryGetValue("roles", out var rolesObj) && rolesObj is List<object> rolesList)
                     {
-                        // Null list items would throw on ToString, while empty strings are
-                        // filtered out, so "- ''" is dropped but a bare "-" is not.
-                        userConfig.Roles = rolesList.Select(r => r.ToString()).Where(r => !string.IsNullOrEmpty(r)).ToList();
+                        // Null list items (a bare "-") and empty strings are filtered out.
+                        userConfig.Roles = rolesList.Select(r => r?.ToString()).Where(r => !string.IsNullOrEmpty(r)).ToList();
                     }
                     
                     if (userDict.TryGetValue("permissions", out var permissionsObj) && permissionsObj is List<object> permissionsList)
                     {
-                        userConfig.Permissions = permissionsList.Select(p => p.ToString()).Where(p => !string.IsNullOrEmpty(p)).ToList();
+                        userConfig.Permissions = permissionsList.Select(p => p?.ToString()).Where(p => !string.IsNullOrEmpty(p)).ToList();
                     }
                     
                     if (userDict.TryGetValue("apiKeys", out var apiKeysObj) && apiKeysObj is List<object> apiKeysList)
                     {
-                        userConfig.ApiKeys = apiKeysList.Select(a => a.ToString()).Where(a => !string.IsNullOrEmpty(a)).ToList();
+                        userConfig.ApiKeys = apiKeysList.Select(a => a?.ToString()).Where(a => !string.IsNullOrEmpty(a)).ToList();
                     }
                     
                     // Handle customProperties if they exist
@@ -113,11 +112,16 @@ public static class CustomYamlLoader
                                 {
                                     try
                                     {
-                                        // Convert.ChangeType needs the value to implement
-                                        // IConvertible, so a nested mapping or sequence under
-                                        // customProperties fails here and surfaces as the
-                                        // exception below.
-                                        var convertedValue = Convert.ChangeType(propertyValue, propertyInfo.PropertyType);
+                                        // A scalar is read by the type converter of the property's
+                                        // (underlying, for a nullable) type, so Guid, enum and date
+                                        // values convert too. Anything else goes through
+                                        // Convert.ChangeType, which needs IConvertible, so a nested
+                                        // mapping or sequence under customProperties fails here and
+                                        // surfaces as the exception below.
+                                        var propertyType = Nullable.GetUnderlyingType(propertyInfo.PropertyType) ?? propertyInfo.PropertyType;
+                                        var convertedValue = propertyValue is string text
+                                            ? System.ComponentModel.TypeDescriptor.GetConverter(propertyType).ConvertFromInvariantString(text)
+                                            : Convert.ChangeType(propertyValue, propertyType);
                                         propertyInfo.SetValue(user, convertedValue);
                                     }
                                     catch (Exception ex)
@@ -178,7 +182,8 @@ public static class CustomYamlLoader
 
     private static string? SerializeSection(Dictionary<string, object> yaml, string sectionName)
     {
-        if (yaml.TryGetValue(sectionName, out var section))
+        // A section left empty in the file is treated as a missing one.
+        if (yaml.TryGetValue(sectionName, out var section) && section != null)
         {
             var serializer = new SerializerBuilder()
                 .WithNamingConvention(CamelCaseNamingConvention.Instance)
