@@ -149,7 +149,9 @@ namespace Zallelor.Auth.Providers.JWT
                 var refreshTokenClaim = new Claim("refresh_token", result.RefreshToken);
                 var refreshTokenExpClaim = new Claim("refresh_token_expiration", result.RefreshTokenExpiration.Value.ToString("O"));
 
-                await _userManager.RemoveClaimsAsync(user, await _userManager.GetClaimsAsync(user));
+                // Only the earlier refresh-token claims are replaced; the user's other claims stay.
+                await _userManager.RemoveClaimsAsync(user, (await _userManager.GetClaimsAsync(user))
+                    .Where(c => c.Type == "refresh_token" || c.Type == "refresh_token_expiration"));
                 await _userManager.AddClaimsAsync(user, new[] { refreshTokenClaim, refreshTokenExpClaim });
             }
 
@@ -199,7 +201,8 @@ namespace Zallelor.Auth.Providers.JWT
             var newRefreshTokenExpiration = DateTime.UtcNow.AddDays(_options.RefreshTokenExpirationDays);
 
             // Update stored refresh token
-            await _userManager.RemoveClaimsAsync(user, claims);
+            await _userManager.RemoveClaimsAsync(user, claims
+                .Where(c => c.Type == "refresh_token" || c.Type == "refresh_token_expiration"));
             await _userManager.AddClaimsAsync(user, new[]
             {
                 new Claim("refresh_token", newRefreshToken),
