@@ -623,11 +623,12 @@ public static class AuthServiceExtensions
                         {
                             context.Items["ApiKey"] = apiKey;
                             context.Items["AuthMethod"] = "API Key";
-                            // ApiKeyAuthService puts the owner's principal on the request, unless
-                            // the key has no owner or the owner is disabled.
-                            if (apiKey.UserId != null)
+                            // The key's active owner becomes context.User, with the principal
+                            // ApiKeyAuthService builds; the key is not validated a second time.
+                            var owner = apiKey.User ?? (apiKey.UserId == null ? null : await userService.FindByIdAsync(apiKey.UserId));
+                            if (owner is { IsActive: true })
                             {
-                                await context.RequestServices.GetRequiredKeyedService<IAuthService>("ApiKey").AuthenticateAsync(extractedApiKey!, string.Empty);
+                                context.User = await context.RequestServices.GetRequiredKeyedService<IAuthService>("ApiKey").CreateClaimsPrincipalAsync(owner);
                             }
                         }
                     }
