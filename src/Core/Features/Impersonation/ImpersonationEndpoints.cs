@@ -54,7 +54,7 @@ namespace Zallelor.Auth.Core.Features.Impersonation
                     policy,
                     options.Permissions.ImpersonateUserPermissions
                 )
-            ); // Adding final RequireAuthorization to ensure it's applied
+            );
 
             var sessionGroupBuilder = builder.MapGroup($"{routePrefix}/impersonation");
             sessionGroupBuilder.WithTags("User Impersonation");

@@ -1,9 +1,8 @@
 using Microsoft.AspNetCore.Authorization;
 using System.Security.Claims;
 using System.Threading.Tasks;
-using System.Linq; // Added for Linq methods
-using System.Collections.Generic; // Added for List
-using global::System;
+using System.Linq;
+using System.Collections.Generic;
 
 namespace Zallelor.Auth.Core.Features.Permissions
 {

@@ -8,11 +8,11 @@ using Zallelor.Auth.Core.Entities;
 using Zallelor.Auth.Core.Models;
 using Zallelor.Auth.Core.Endpoints;
 using Zallelor.Auth.Core.Features.Permissions;
-using System.Linq; // Added for Linq methods
-using System.Threading.Tasks; // Added for async/await
-using System.Collections.Generic; // Added for List
-using Microsoft.AspNetCore.Mvc; // Added for FromServices, FromBody
-using Microsoft.AspNetCore.Authorization; // Added for AuthorizationPolicyBuilder
+using System.Linq;
+using System.Threading.Tasks;
+using System.Collections.Generic;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Authorization;
 
 namespace Zallelor.Auth.Core.Features.Permissions
 {
