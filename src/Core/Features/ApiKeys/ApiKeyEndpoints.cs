@@ -59,7 +59,7 @@ public static class ApiKeyEndpoints
             {
                 return Results.Unauthorized();
             }
-            var apiKeys = await (userService).GetApiKeysAsync(userId);
+            var apiKeys = await userService.GetApiKeysAsync(userId);
             // Only metadata is projected, so stored key material never appears in list responses.
             return Results.Ok(apiKeys.Select(k => new
             {
@@ -93,7 +93,7 @@ public static class ApiKeyEndpoints
             {
                 return Results.Unauthorized();
             }
-            var apiKey = await (userService).CreateApiKeyAsync(userId, request.Name, request.ExpiresAt);
+            var apiKey = await userService.CreateApiKeyAsync(userId, request.Name, request.ExpiresAt);
             // The Location header is built from the same routePrefix the group was mapped under,
             // so it matches the DELETE route for this key.
             return Results.Created($"{routePrefix}/api-keys/my/{apiKey.Id}", new
@@ -130,7 +130,7 @@ public static class ApiKeyEndpoints
             }
 
             // Verify the API key belongs to the current user
-            var apiKeys = await (userService).GetApiKeysAsync(userId);
+            var apiKeys = await userService.GetApiKeysAsync(userId);
             // DeleteApiKeyAsync takes only the key id, so this lookup limits the delete to keys
             // returned for the caller's own user id. Without it, any caller could delete another
             // user's key by guessing its id.
@@ -144,7 +144,7 @@ public static class ApiKeyEndpoints
 
             // The ownership check and the delete are separate calls. If the key is removed in
             // between, the result is false and the request gets 400 instead of 404.
-            var result = await (userService).DeleteApiKeyAsync(id);
+            var result = await userService.DeleteApiKeyAsync(id);
             if (!result)
             {
                 return Results.BadRequest(new { Error = "Failed to delete API key" });
@@ -167,12 +167,12 @@ public static class ApiKeyEndpoints
         {
             // An unknown user gets 404, while a known user with no keys gets 200 with an empty
             // list.
-            var user = await (userService).FindByIdAsync(userId);
+            var user = await userService.FindByIdAsync(userId);
             if (user == null)
             {
                 return Results.NotFound();
             }
-            var apiKeys = await (userService).GetApiKeysAsync(userId);
+            var apiKeys = await userService.GetApiKeysAsync(userId);
             return Results.Ok(apiKeys.Select(k => new
             {
                 k.Id,
@@ -200,12 +200,12 @@ public static class ApiKeyEndpoints
             [FromServices] IUserService userService) =>
         {
             // The user must exist before a key is created, so no key is stored for an unknown id.
-            var user = await (userService).FindByIdAsync(userId);
+            var user = await userService.FindByIdAsync(userId);
             if (user == null)
             {
                 return Results.NotFound();
             }
-            var apiKey = await (userService).CreateApiKeyAsync(userId, request.Name, request.ExpiresAt);
+            var apiKey = await userService.CreateApiKeyAsync(userId, request.Name, request.ExpiresAt);
             return Results.Created($"{routePrefix}/api-keys/users/{userId}/{apiKey.Id}", new
             {
                 apiKey.Id,
@@ -232,14 +232,14 @@ public static class ApiKeyEndpoints
         {
             // The user lookup comes first, so an unknown userId gets 404 before any key query
             // runs.
-            var user = await (userService).FindByIdAsync(userId);
+            var user = await userService.FindByIdAsync(userId);
             if (user == null)
             {
                 return Results.NotFound();
             }
 
             // Verify the API key belongs to the user
-            var apiKeys = await (userService).GetApiKeysAsync(userId);
+            var apiKeys = await userService.GetApiKeysAsync(userId);
             // This check ties the key id to the userId in the route. Without it, a mismatched
             // route such as /users/a/5 could delete key 5 of user b.
             var apiKey = apiKeys.FirstOrDefault(k => k.Id == id);
@@ -248,7 +248,7 @@ public static class ApiKeyEndpoints
                 return Results.NotFound();
             }
 
-            var result = await (userService).DeleteApiKeyAsync(id);
+            var result = await userService.DeleteApiKeyAsync(id);
             if (!result)
             {
                 return Results.BadRequest(new { Error = "Failed to delete API key" });

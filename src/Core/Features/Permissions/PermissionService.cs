@@ -151,7 +151,7 @@ public class PermissionService<TContext, TUser, TRole, TPermission, TApiKey> : I
 
         // An unknown user id yields no role check and ends in false rather than an exception.
         var user = await userManager.FindByIdAsync(userId);
-        if (user != null!)
+        if (user != null)
         {
             var userRoles = await userManager.GetRolesAsync(user);
             // Roles are walked in the order the user manager returns them and the loop stops at
@@ -160,7 +160,7 @@ public class PermissionService<TContext, TUser, TRole, TPermission, TApiKey> : I
             {
                 // A role name the repository cannot resolve is skipped, not treated as a failure.
                 var role = await repository.GetRoleByNameAsync(roleName);
-                if (role != null!)
+                if (role != null)
                 {
                     var rolePermissions = await repository.GetRolePermissionsAsync(role.Id);
                     var hasRolePermission = rolePermissions.Any(p =>
@@ -195,7 +195,7 @@ public class PermissionService<TContext, TUser, TRole, TPermission, TApiKey> : I
         var hasDirectPermission = userPermissions.Any(p =>
         {
             var name = GetPropertyValue<string>(p, "Name");
-            return name != null! && permissionSet.Contains(name.ToLowerInvariant());
+            return name != null && permissionSet.Contains(name.ToLowerInvariant());
         });
 
         if (hasDirectPermission)
@@ -204,19 +204,19 @@ public class PermissionService<TContext, TUser, TRole, TPermission, TApiKey> : I
         }
 
         var user = await userManager.FindByIdAsync(userId);
-        if (user != null!)
+        if (user != null)
         {
             var userRoles = await userManager.GetRolesAsync(user);
             foreach (var roleName in userRoles)
             {
                 var role = await repository.GetRoleByNameAsync(roleName);
-                if (role != null!)
+                if (role != null)
                 {
                     var rolePermissions = await repository.GetRolePermissionsAsync(role.Id);
                     var hasRolePermission = rolePermissions.Any(p =>
                     {
                         var name = GetPropertyValue<string>(p, "Name");
-                        return name != null! && permissionSet.Contains(name.ToLowerInvariant());
+                        return name != null && permissionSet.Contains(name.ToLowerInvariant());
                     });
 
                     if (hasRolePermission)
@@ -237,7 +237,7 @@ public class PermissionService<TContext, TUser, TRole, TPermission, TApiKey> : I
     {
         // Null input returns null, so FindByIdAsync and FindByNameAsync pass a missing record on
         // as null.
-        if (permission == null) return null!;
+        if (permission == null) return null;
         
         // Check if TPermission is already a ZallelorPermission
         if (permission is ZallelorPermission zallelorPermission)
@@ -294,7 +294,7 @@ public class PermissionService<TContext, TUser, TRole, TPermission, TApiKey> : I
         // Lookup is by exact, case-sensitive property name on the runtime type; a missing property
         // gives default, for example 0 for int.
         var property = obj.GetType().GetProperty(propertyName);
-        if (property != null!)
+        if (property != null)
         {
             var value = property.GetValue(obj);
             if (value == null) return default;
@@ -318,7 +318,7 @@ public class PermissionService<TContext, TUser, TRole, TPermission, TApiKey> : I
         var property = obj.GetType().GetProperty(propertyName);
         // Missing or read-only properties are skipped silently, so the target keeps its default
         // value.
-        if (property != null! && property.CanWrite)
+        if (property != null && property.CanWrite)
         {
             property.SetValue(obj, value);
         }
