@@ -93,13 +93,8 @@ public class ApiKeyAuthService<TContext, TUser, TRole, TPermission, TApiKey> : I
     public async Task<ClaimsPrincipal> CreateClaimsPrincipalAsync(ZallelorUser user)
     {
         // Try to convert ZallelorUser to TUser if that's the actual type
-        TUser? userOfTType = user as TUser;
-        TUser? tUser;
-        if (userOfTType != null)
-        {
-            tUser = userOfTType;
-        }
-        else
+        TUser? tUser = user as TUser;
+        if (tUser == null)
         {
             // Look up the user using UserManager
             tUser = await _userManager.FindByIdAsync(user.Id);

@@ -134,12 +134,8 @@ public class CookieAuthService<TContext, TUser, TRole, TPermission, TApiKey>
         var expiration = DateTime.UtcNow.AddMinutes(_options.ExpirationMinutes);
 
         // Create a ZallelorUser to return from the result
-        ZallelorUser resultUser;
-        if (user is ZallelorUser zallelorCastedUser)
-        {
-            resultUser = zallelorCastedUser;
-        }
-        else
+        ZallelorUser? resultUser = user as ZallelorUser;
+        if (resultUser == null)
         {
             // Create a ZallelorUser and copy the properties
             resultUser = new ZallelorUser
@@ -177,8 +173,7 @@ public class CookieAuthService<TContext, TUser, TRole, TPermission, TApiKey>
     /// <inheritdoc />
     public async Task<ClaimsPrincipal> CreateClaimsPrincipalAsync(ZallelorUser user)
     {
-        var userOfTType = user as TUser;
-        var identityUser = userOfTType ?? await _userManager.FindByIdAsync(user.Id);
+        var identityUser = user as TUser ?? await _userManager.FindByIdAsync(user.Id);
 
         if (identityUser == null)
         {
@@ -280,8 +275,7 @@ public class CookieAuthService<TContext, TUser, TRole, TPermission, TApiKey>
     /// <returns>A task representing the sign-in operation</returns>
     public async Task SignInAsync(ZallelorUser user, bool isPersistent = false)
     {
-        var userOfTType = user as TUser;
-        var identityUser = userOfTType ?? await _userManager.FindByIdAsync(user.Id);
+        var identityUser = user as TUser ?? await _userManager.FindByIdAsync(user.Id);
 
         if (identityUser == null)
         {

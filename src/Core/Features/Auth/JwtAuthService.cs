@@ -135,13 +135,8 @@ namespace Zallelor.Auth.Core.Features.Auth
             DateTime expiration = DateTime.UtcNow.AddMinutes(_options.ExpirationMinutes);
 
             // Cast or create a ZallelorUser
-            var castedUser = user as ZallelorUser;
-            ZallelorUser resultUser;
-            if (castedUser != null)
-            {
-                resultUser = castedUser;
-            }
-            else
+            ZallelorUser? resultUser = user as ZallelorUser;
+            if (resultUser == null)
             {
                 resultUser = new ZallelorUser
                 {
@@ -271,13 +266,8 @@ namespace Zallelor.Auth.Core.Features.Auth
             });
 
             // Cast or create a ZallelorUser
-            var castedUser = user as ZallelorUser;
-            ZallelorUser resultUser;
-            if (castedUser != null)
-            {
-                resultUser = castedUser;
-            }
-            else
+            ZallelorUser? resultUser = user as ZallelorUser;
+            if (resultUser == null)
             {
                 resultUser = new ZallelorUser
                 {

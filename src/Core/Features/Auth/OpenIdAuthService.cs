@@ -124,15 +124,10 @@ public class OpenIdAuthService<TContext, TUser, TRole, TPermission, TApiKey> : I
         }
 
         // Create result with ZallelorUser
-        var zallelorCastedUser = user as ZallelorUser;
-        ZallelorUser resultUser;
+        ZallelorUser? resultUser = user as ZallelorUser;
         // Callers always get a ZallelorUser. Other user types are copied into a new detached
         // instance with the same Id, so later lookups can find the stored row again.
-        if (zallelorCastedUser != null)
-        {
-            resultUser = zallelorCastedUser;
-        }
-        else
+        if (resultUser == null)
         {
             // Create a new ZallelorUser and copy properties
             resultUser = new ZallelorUser
@@ -272,13 +267,8 @@ public class OpenIdAuthService<TContext, TUser, TRole, TPermission, TApiKey> : I
     public async Task<ClaimsPrincipal> CreateClaimsPrincipalAsync(ZallelorUser user)
     {
         // Try to convert ZallelorUser to TUser if that's the actual type
-        TUser? userOfTType = user as TUser;
-        TUser? tUser;
-        if (userOfTType != null)
-        {
-            tUser = userOfTType;
-        }
-        else
+        TUser? tUser = user as TUser;
+        if (tUser == null)
         {
             // Look up the user using UserManager
             tUser = await _userManager.FindByIdAsync(user.Id);
@@ -376,13 +366,8 @@ public class OpenIdAuthService<TContext, TUser, TRole, TPermission, TApiKey> : I
         }
 
         // Ensure user exists in the database and convert to TUser if needed
-        TUser? userOfTType = user as TUser;
-        TUser? tUser;
-        if (userOfTType != null)
-        {
-            tUser = userOfTType;
-        }
-        else
+        TUser? tUser = user as TUser;
+        if (tUser == null)
         {
             tUser = await _userManager.FindByIdAsync(user.Id);
         }

@@ -181,7 +181,6 @@ public class UserService<TContext, TUser, TRole, TPermission, TApiKey> : IUserSe
         var apiKey = new TApiKey();
         
         // Set properties via reflection
-        var properties = typeof(TApiKey).GetProperties();
         // SetProperty skips names the key type lacks or cannot write, so a custom key type without
         // one of these properties is saved without that value and no error is raised.
         SetProperty(apiKey, "Name", name);
