@@ -9,10 +9,10 @@ namespace Zallelor.Auth.Core.Entities
     {
         // Identityの標準プロパティに加えて独自のプロパティを追加
         public string? FirstName { get; set; }
+        public string? LastName { get; set; }
         /// <summary>
         /// CreatedAt is set in UTC when the object is built, not when it is saved.
         /// </summary>
-        public string? LastName { get; set; }
         public DateTimeOffset CreatedAt { get; set; } = DateTimeOffset.UtcNow;
         /// <summary>
         /// Null until the first recorded login.

@@ -29,7 +29,9 @@ public class PermissionService<TContext, TUser, TRole, TPermission, TApiKey> : I
     /// </summary>
     protected readonly IZallelorAuthRepository<TContext, TUser, TRole, TPermission, TApiKey> repository;
     protected readonly UserManager<TUser> userManager;
-    protected readonly RoleManager<TRole> roleManager;    public PermissionService(
+    protected readonly RoleManager<TRole> roleManager;
+
+    public PermissionService(
         IZallelorAuthRepository<TContext, TUser, TRole, TPermission, TApiKey> repository,
         UserManager<TUser> userManager,
         RoleManager<TRole> roleManager)
@@ -228,7 +230,9 @@ public class PermissionService<TContext, TUser, TRole, TPermission, TApiKey> : I
         }
 
         return false;
-    }    /// <summary>
+    }
+
+    /// <summary>
     /// Converts a permission from generic TPermission to ZallelorPermission
     /// </summary>
     /// <param name="permission">The permission entity</param>
